@@ -98,9 +98,10 @@ namespace RaptorService
             // For example, DS3608 gives "PAADJC06S00-001-R00"; an unlisted model leaves the code
             // empty, giving "PS00-001-R00", and keeps the model field unchanged.
             firmware = "P" + firmwarecode + "S00-001-R00";
-            // The serial number is "1234" followed by the ID, e.g. ID 7 gives "12347", and it is
-            // copied into attribute 534 so reads of that attribute match discovery.
-            serialnumber = "1234" + id;
+            // The serial number is "1234" followed by the ID in three digits, e.g. ID 7 gives
+            // "1234007", long enough for the API's serial number routes, and it is copied into
+            // attribute 534 so reads of that attribute match discovery.
+            serialnumber = "1234" + id.ToString("D3");
 
             attributes.Find(a => a.ID == SERIALNUMBER_ID).Source = serialnumber;
             

@@ -150,8 +150,8 @@ namespace RaptorService
             Put["/api/setambles"] = V1SetAmbles;
 
             // Set ADF
-            Put["/api/v1/setadf/{reader_sn:serialnumber"] = V1SetADF;
-            Put["/api/setadf/{reader_sn:serialnumber"] = V1SetADF;
+            Put["/api/v1/setadf/{reader_sn:serialnumber}"] = V1SetADF;
+            Put["/api/setadf/{reader_sn:serialnumber}"] = V1SetADF;
 
             Post["/api/v1/upload"] = V1UploadFile;
             Post["/api/upload"] = V1UploadFile;
@@ -322,7 +322,7 @@ namespace RaptorService
 
             _logger.Info(string.Format("Image Capture Request. sn: {0}", request.reader_sn));
 
-            if (request.reader_sn != null && GetController().GetScannerImage(request.reader_sn, ImageCaptureType.OnDemand, 0, true))
+            if (request.reader_sn != null && GetController().GetScannerImage(request.reader_sn, ImageCaptureType.DecodeImage, 0, true))
             {
                 return HttpStatusCode.OK;
             }
@@ -354,7 +354,7 @@ namespace RaptorService
 
             _logger.Info(string.Format("No Read Image Capture Request. sn: {0}, frame: {1}", request.reader_sn, request.frame));
 
-            if (request.reader_sn != null && GetController().GetScannerImage(request.reader_sn, ImageCaptureType.NoRead, request.frame, true))
+            if (request.reader_sn != null && GetController().GetScannerImage(request.reader_sn, ImageCaptureType.SpecifiedFrame, request.frame, true))
             {
                 return HttpStatusCode.OK;
             }

@@ -210,9 +210,9 @@ namespace RaptorService
 				p.Start();
                 // The starting message is sent only after Start succeeds, and the finished message
                 // only after a normal exit; if Start throws, neither message is sent.
-                _raptorService.SendMessage(PipeCommands.SERVER_INSTALL_STARTING, package.PackageType.ToString());
+                _raptorService.SendMessage(PipeCommands.InstallStarted, package.PackageType.ToString());
                 p.WaitForExit();
-                _raptorService.SendMessage(PipeCommands.SERVER_INSTALL_FINISHED, package.PackageType.ToString());
+                _raptorService.SendMessage(PipeCommands.InstallComplete, package.PackageType.ToString());
 			}
 			catch (Exception ex)
 			{
@@ -469,7 +469,7 @@ namespace RaptorService
 			_zebraController.SetCaptureMode(reader_sn, EnableAutoImageCapture, EnableNoRead, ClearImages);
 		}
 
-		public bool GetScannerImage(string reader_sn, ImageCaptureType image_type = ImageCaptureType.ImageCaptureLastDecodeFrame, int frame_number = 0, bool wait = true)
+		public bool GetScannerImage(string reader_sn, ImageCaptureType image_type = ImageCaptureType.DecodeImage, int frame_number = 0, bool wait = true)
 		{
 			return _zebraController.GetScannerImage(reader_sn, image_type, frame_number, wait);
 		}
@@ -818,7 +818,7 @@ namespace RaptorService
 		/// </summary>
 		private void OnWebsocketDisconnect(object sender, WebsocketConnectionEventAgs e)
 		{
-			foreach(var sc in _devices)
+			foreach(Scanner sc in _devices)
 			{
 				if (e.port == sc.device_state.run_view_port && sc.device_state.auto_image_capture)
 				{

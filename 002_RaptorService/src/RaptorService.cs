@@ -55,7 +55,7 @@ namespace RaptorService
         void ResetServerConfig();
         void SetServerParam(ServerParam sp);
 
-        bool GetScannerImage(string reader_sn, ImageCaptureType image_type = ImageCaptureType.single, int frame_number = 0, bool wait = true);
+        bool GetScannerImage(string reader_sn, ImageCaptureType image_type = ImageCaptureType.DecodeImage, int frame_number = 0, bool wait = true);
 
         List<Scanner> FindScannersTopologically();
 

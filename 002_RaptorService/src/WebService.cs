@@ -348,7 +348,7 @@ namespace RaptorService
                 package.ProgramDirectory = filePath;
                 package.Arguments = _configMgr.config.SilentInstallArgs;
                 package.ProgramName = ProgramName;
-                package.PackageType = LaunchPackage.PackageTypes.Installer;
+                package.PackageType = LaunchPackage.PackageTypes.UpdateInstall;
 
                 _logger.Info("Sending with this file path " + filePath);
                 await Task.Run(() =>
@@ -473,6 +473,31 @@ namespace RaptorService
             TriggerCapture = 0,
             WaitForBarcodeEvent,
             WaitForImageEvent,
+        }
+
+        public ImageCaptureTest(RaptorServer server, string reader_sn, IRaptorService service)
+            : base(service)
+        {
+            _server = server;
+            _reader_sn = reader_sn;
+            barcode_event_flag = new AutoResetEvent(false);
+            image_event_flag = new AutoResetEvent(false);
+            if (_coreScanner != null)
+            {
+                _coreScanner.BarcodeEvent += OnBarcodeEvent;
+                _coreScanner.ImageEvent += OnImageEvent;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (_coreScanner != null)
+            {
+                _coreScanner.BarcodeEvent -= OnBarcodeEvent;
+                _coreScanner.ImageEvent -= OnImageEvent;
+            }
+            barcode_event_flag.Dispose();
+            image_event_flag.Dispose();
         }
 
         public void StartTest()

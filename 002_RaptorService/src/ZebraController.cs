@@ -80,6 +80,68 @@ namespace RaptorService
         public readonly bool DebugModeDecoder;
 
 
+        /// <summary>
+        /// Opens the driver, registers for its events and reads the first topology.
+        /// </summary>
+        public ZebraController(RaptorServer server, DataCache dataCache, IRaptorService service)
+            : base(service)
+        {
+            _server = server;
+            _dataCache = dataCache;
+            _raptorService = service;
+            _configMgr = server.GetConfig();
+            DebugModeDecoder = _configMgr.config.Debug.Contains("DebugModeDecoder");
+            attribute_changed_events = new Dictionary<int, AttributeChangedEventHandler>();
+            attribute_changing_events = new Dictionary<int, AttributeChangedEventHandler>();
+            if (_coreScanner == null)
+            {
+                InstallZebraDrivers();
+                _coreScanner = service.GetScanner();
+            }
+            if (_coreScanner != null)
+            {
+                int status;
+                _coreScanner.Open(0, new short[] { 1 }, 1, out status);
+                _logger.Info("CoreScanner open: " + ScannerDefines.LookupStatusCode(status));
+                EventRegistration(true);
+                _registerForEvents = true;
+                _coreScanner.BarcodeEvent += OnBarcodeEvent;
+                _coreScanner.ImageEvent += OnImageEvent;
+                _coreScanner.ScannerNotificationEvent += OnScannerNotificationEvent;
+                _coreScanner.CommandResponseEvent += OnCommandResponseEvent;
+                _coreScanner.ScanRMDEvent += OnScanRMDEvent;
+                _coreScanner.BinaryDataEvent += OnBinaryDataEvent;
+            }
+            _devices = new ZebraDeviceList(service, dataCache);
+            _devices.CoreScannerPNPEvent += OnPNPEvent;
+            _firmware_updater = _devices.GetFirmwareUpdater();
+            RegisterForAttributeChange(206, _devices.OnCustomNameAttributeChanged);
+            RegisterForAttributeChanging(6001, OnDefaultScannerCommandBefore);
+            RegisterForAttributeChange(6001, OnCallMscanFunctionRequired);
+            _raptorService.InstallerStartedEvent += OnInstallerStarted;
+            _raptorService.InstallerCompletedEvent += OnInstallerCompleted;
+        }
+
+        public void Dispose()
+        {
+            _raptorService.InstallerStartedEvent -= OnInstallerStarted;
+            _raptorService.InstallerCompletedEvent -= OnInstallerCompleted;
+            _devices.CoreScannerPNPEvent -= OnPNPEvent;
+            if (_coreScanner != null)
+            {
+                _coreScanner.BarcodeEvent -= OnBarcodeEvent;
+                _coreScanner.ImageEvent -= OnImageEvent;
+                _coreScanner.ScannerNotificationEvent -= OnScannerNotificationEvent;
+                _coreScanner.CommandResponseEvent -= OnCommandResponseEvent;
+                _coreScanner.ScanRMDEvent -= OnScanRMDEvent;
+                _coreScanner.BinaryDataEvent -= OnBinaryDataEvent;
+                EventRegistration(false);
+                _registerForEvents = false;
+                int status;
+                _coreScanner.Close(0, out status);
+            }
+        }
+
         public ZebraDeviceList GetDeviceList()
         {
             return _devices;
@@ -98,7 +160,7 @@ namespace RaptorService
         private void InstallZebraDrivers()
         {
             _logger.Debug("Initiating CoreScanner driver Install");
-            _raptorService?.SendMessage(PipeCommands.INSTALLER_STARTED, RaptorCommon.LaunchPackage.PackageTypes.scanner_driver.ToString());
+            _raptorService?.SendMessage(PipeCommands.InstallStarted, RaptorCommon.LaunchPackage.PackageTypes.DriverInstall.ToString());
 
             // Open Install process.
             string driverType = Environment.Is64BitOperatingSystem ? "64" : "32";
@@ -127,13 +189,13 @@ namespace RaptorService
                 _logger.Error($"Exception running Core Scanner driver: {e.Message}");
             }
             _logger.Debug("CoreScanner driver Install finished");
-            _raptorService?.SendMessage(PipeCommands.INSTALLER_COMPLETED, RaptorCommon.LaunchPackage.PackageTypes.scanner_driver.ToString());
+            _raptorService?.SendMessage(PipeCommands.InstallComplete, RaptorCommon.LaunchPackage.PackageTypes.DriverInstall.ToString());
         }
 
         private void OnInstallerStarted(object sender, ScannerInstallEventArgs e)
         {
             _logger.Debug($"Installer started event fired: {e.message}");
-            if (e.message == RaptorCommon.LaunchPackage.PackageTypes.framework.ToString())
+            if (e.message == RaptorCommon.LaunchPackage.PackageTypes.UpdateInstall.ToString())
             {
                 try
                 {
@@ -153,7 +215,7 @@ namespace RaptorService
             try
             {
                 WebsocketEventData frameworkEvent = new WebsocketEventData("UpdateWebLinkPCEvent", "", $"Install Complete");
-                if (e.message == RaptorCommon.LaunchPackage.PackageTypes.framework.ToString())
+                if (e.message == RaptorCommon.LaunchPackage.PackageTypes.UpdateInstall.ToString())
                 {
                     _server.WebSocket.SendAll(frameworkEvent);
                 }
@@ -848,8 +910,7 @@ namespace RaptorService
                 return (match.ZType == "X");
             });
             // The array size is the input count minus the X-type count. Entries whose ID is
-            // unknown are skipped, which leaves null slots at the end that SetAttribute then
-            // dereferences.
+            // unknown are skipped, and the array is cut to the entries filled.
             ZebraAttribute[] attsToModify = new ZebraAttribute[input.Count - stored_attributes.Count];
 
             List<ZebraAttributeValuePair> transmit_id = new List<ZebraAttributeValuePair>();
@@ -858,15 +919,13 @@ namespace RaptorService
             foreach (ZebraAttributeValuePair entry in input)
             {
                 ZebraAttribute attrib = _server.zebraAttributes.Find(e => e.ID == entry.ID);
-                // attrib is dereferenced before the null check that follows, so an ID not in the
-                // table throws here.
-                if (attrib.zFlag == 1)
-                {
-                    _logger.Debug("Zflag == 1 on " + attrib.ID);
-                    transmit_id.Add(entry); //Both parent and child must have matching image id
-                }
                 if (attrib != null)
                 {
+                    if (attrib.zFlag == 1)
+                    {
+                        _logger.Debug("Zflag == 1 on " + attrib.ID);
+                        transmit_id.Add(entry); //Both parent and child must have matching image id
+                    }
                     if (!persist || attrib.ZType != "X")
                     {
                         attsToModify[idx] = attrib;
@@ -874,6 +933,7 @@ namespace RaptorService
                     }
                 }
             }
+            Array.Resize(ref attsToModify, idx);
             if (stored_attributes.Count > 0)
             {
                 SetAttributes(reader_sn, stored_attributes, false);
@@ -1028,7 +1088,7 @@ namespace RaptorService
             return SetAttributes(reader_sn, stuff);
         }
 
-        public bool GetScannerImage(string reader_sn, ImageCaptureType image_type = ImageCaptureType.JPEG, int frame_number = 0, bool wait=true)
+        public bool GetScannerImage(string reader_sn, ImageCaptureType image_type = ImageCaptureType.DecodeImage, int frame_number = 0, bool wait=true)
         {
             Scanner scanner;
             if (!_devices.ScannerExists(reader_sn, out scanner))
@@ -1040,13 +1100,13 @@ namespace RaptorService
             ScannerDefines.CaptureParameters image_param = ScannerDefines.CaptureParameters.JPEG;
             switch (image_type)
             {
-                case ImageCaptureType.JPEG:
+                case ImageCaptureType.DecodeImage:
                     image_param = ScannerDefines.CaptureParameters.JPEG;
                     break;
-                case ImageCaptureType.RawBW:
+                case ImageCaptureType.NoDecodeImage:
                     image_param = ScannerDefines.CaptureParameters.RAW_BW;
                     break;
-                case ImageCaptureType.Frame:
+                case ImageCaptureType.SpecifiedFrame:
                     if (frame_number == 0)
                         image_param = ScannerDefines.CaptureParameters.BMP;
                     else
@@ -1145,6 +1205,7 @@ namespace RaptorService
             Scanner target;
             if (_devices.ScannerExists(reader_sn, out target))
             {
+                ParseImageList(reader_sn);
                 return JsonConvert.SerializeObject(target.device_state.image_frames);
             }
             return "{}";
@@ -1736,11 +1797,11 @@ namespace RaptorService
                 // requests a JPEG.
                 if (barcodeEvent.value == "NR" && barcodeEvent.barcodedata.datatype == 1)
                 {
-                    imageParam = ImageCaptureType.RawBW;
+                    imageParam = ImageCaptureType.NoDecodeImage;
                 }
                 else
                 {
-                    imageParam = ImageCaptureType.JPEG;
+                    imageParam = ImageCaptureType.DecodeImage;
                 }
                 _logger.Debug("Initiate Image Capture " + imageParam.ToString() + " for " + scanner_sn);
                 // Async Call (Fire and Forget) the capture command Necessary on fixed, since mode switch is required.

@@ -48,6 +48,23 @@ namespace RaptorService
 
         public event _ICoreScannerEvents_PNPEventEventHandler CoreScannerPNPEvent;
 
+        public ZebraDeviceList(IRaptorService service, DataCache dataCache)
+            : base(service)
+        {
+            _devices = new List<Scanner>();
+            _deviceStates = new Dictionary<uint, DeviceState>();
+            _scannerDatabase = new ScannerDatabase();
+            _releaseParts = new PartList(Path.Combine(ConfigManager.GetProductFilePath(), "firmware"));
+            _dataCache = dataCache;
+            fwUpdateManager = new FirmwareUpdateManager(this, service);
+            if (_coreScanner != null)
+            {
+                _coreScanner.PNPEvent += OnPNPEvent;
+                _coreScanner.ScanRMDEvent += OnScanRMDEvent;
+            }
+            GetDeviceTopology();
+        }
+
         /// <summary>
         /// Disposes only the scanner database. The device lists are left as they are.
         /// </summary>

@@ -196,6 +196,20 @@ namespace RaptorPipes
         InstallStarted,
         InstallComplete,
         LaunchUI,
-        GetMessage
+        GetMessage,
+        APP_COMMAND_LED
     } 
+
+    /// <summary>
+    /// Carries the tray's message of an installer that started or completed.
+    /// </summary>
+    public class ScannerInstallEventArgs : EventArgs
+    {
+        public string message;
+
+        public ScannerInstallEventArgs(string message)
+        {
+            this.message = message;
+        }
+    }
 }

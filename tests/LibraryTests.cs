@@ -1,0 +1,97 @@
+using System.IO;
+using RaptorCommon;
+using RaptorService;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public class LibraryTests
+    {
+        [Fact]
+        public void ConfigLoadFillsMissingElementsAndSaveKeepsValues()
+        {
+            string file = Path.Combine(ConfigManager.GetProgramDataPath(), "ServerConfig.xml");
+            Directory.CreateDirectory(ConfigManager.GetProgramDataPath());
+            File.WriteAllText(file, "<?xml version=\"1.0\"?><ConfigInfo><ServerPort>9123</ServerPort><Debug>MockDevice</Debug></ConfigInfo>");
+            var mgr = new ConfigManager();
+            Assert.True(mgr.LoadConfig());
+            Assert.Equal("9123", mgr.config.ServerPort);
+            Assert.Equal(1000, mgr.config.ResetDelay);
+            Assert.Equal("NONE", mgr.config.GlobalExitMode);
+            Assert.True(mgr.config.ForceSNAPIOnConnect);
+
+            mgr.config.TiffToPng = true;
+            mgr.SaveConfig();
+            var again = new ConfigManager();
+            again.LoadConfig();
+            Assert.True(again.config.TiffToPng);
+            Assert.Equal("9123", again.config.ServerPort);
+
+            File.WriteAllText(file, "not xml");
+            Assert.False(again.LoadConfig());
+            Assert.Equal("8090", again.config.ServerPort);
+        }
+
+        [Fact]
+        public void LaunchPackageStringRoundTrips()
+        {
+            var package = new LaunchPackage { ProgramDirectory = "dir", ProgramName = "setup.exe", Arguments = "/s", PackageType = LaunchPackage.PackageTypes.UpdateInstall };
+            string text = package.ToString();
+            Assert.Equal("dir^dir^setup.exe^/s^UpdateInstall", text);
+            var parsed = new LaunchPackage(text.Split(LaunchPackage.PackageDelimiter));
+            Assert.Equal("setup.exe", parsed.ProgramName);
+            Assert.Equal(LaunchPackage.PackageTypes.UpdateInstall, parsed.PackageType);
+            Assert.Equal(LaunchPackage.PackageTypes.Unknown, new LaunchPackage(new[] { "a", "b", "c", "d", "updateinstall" }).PackageType);
+            Assert.Null(new LaunchPackage(new[] { "a" }).ProgramName);
+        }
+
+        [Fact]
+        public void XmlHelpersReadScannerEventXml()
+        {
+            string xml = "<outArgs><scannerID>3</scannerID><arg-xml><scanners><scanner type=\"SNAPI\"><modelnumber> DS3608 </modelnumber>"
+                + "<serialnumber>1234</serialnumber><GUID>ABC</GUID></scanner></scanners><status>0</status><opcode>5001</opcode></arg-xml></outArgs>";
+            uint id;
+            Assert.True(XML.GetID(xml, out id));
+            Assert.Equal(3u, id);
+            Assert.Equal("DS3608", XML.GetModelNumber(xml));
+            Assert.Equal("1234", XML.GetSerialNumber(xml));
+            Assert.Equal("SNAPI", XML.GetType(xml));
+            Assert.Equal("5001", XML.GetOpCode(xml));
+            Assert.Equal(0, XML.GetStatus(xml));
+            Assert.Equal("ABC00000000000007852290676ece2d7", XML.GetGuid(xml));
+            Assert.False(XML.GetID("<outArgs/>", out id));
+            Assert.Equal("", XML.GetInnerXml("", "scannerID"));
+        }
+
+        [Fact]
+        public void XModeEscapesDecode()
+        {
+            Assert.Equal("A-B", StringHelper.ReplaceHexWithUnicode(@"\x41-B"));
+            Assert.Equal(@"ab\x", StringHelper.ReplaceHexWithUnicode(@"ab\x"));
+            Assert.ThrowsAny<System.Exception>(() => StringHelper.ReplaceHexWithUnicode(@"\xZZ"));
+        }
+
+        [Fact]
+        public void ScannerModesAndPartNumbersParse()
+        {
+            ScannerDefines.ScannerModes mode;
+            Assert.True(ScannerDefines.GetMode("usbhidkb", out mode));
+            Assert.Equal(ScannerDefines.ScannerModes.USBHIDKB, mode);
+            Assert.False(ScannerDefines.GetMode("FAX", out mode));
+            Assert.False(ScannerDefines.GetMode("77", out mode));
+            Assert.Equal("Success", ScannerDefines.LookupStatusCode(ScannerDefines.ScannerReturnCodes.STATUS_OK));
+
+            var part = new ScannerPartNumber("PAADJC06S00-002-R01.DAT");
+            Assert.True(part.is_valid);
+            Assert.Equal(ScannerModels.DS3608, part.product_model);
+            Assert.Equal(2, part.major_revision);
+            Assert.Equal(1, part.minor_revision);
+            Assert.True(part.released);
+            Assert.False(new ScannerPartNumber("82-71718-09").is_valid);
+            Assert.True(ScannerPartNumber.IsModelImageLocked(ScannerModels.DS3608I));
+            Assert.False(ScannerPartNumber.IsModelImageLocked(ScannerModels.DS3608));
+        }
+    }
+}
