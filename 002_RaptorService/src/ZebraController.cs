@@ -1542,9 +1542,7 @@ namespace RaptorService
                         _dataCache.AddModeToCache(UInt32.Parse(scanner_id), orig_mode.ToString());
                     }
 
-                    // s is dereferenced here without a null check; it is null when the GUID is not
-                    // yet in the device list.
-                    if (orig_mode != s.device_state.host_mode_switch)
+                    if (s != null && orig_mode != s.device_state.host_mode_switch)
                     {
                         SetMode(UInt32.Parse(scanner_id), ScannerDefines.ScannerModes.SNAPI, true);
                     }
