@@ -79,6 +79,7 @@ namespace RaptorService
             package.Load(filename);
 
             var status = new List<UpdateReadersStatus>();
+            var release = string.IsNullOrEmpty(filename);
 
             if (package.FirmwareAvailable || string.IsNullOrEmpty(filename))
             {
@@ -92,10 +93,8 @@ namespace RaptorService
                     if (_devices.ScannerExists(sn, out scanner))
                     {
                         var part = new ScannerPartNumber(scanner.firmware);
-                        if (filename.Length == 0)
+                        if (release)
                         {
-                            // Once filled, filename is reused for later readers, so every reader
-                            // after the first gets the file chosen for the first.
                             filename = _devices.GetFilePath(part.product_model);
                             package.Load(filename);
                         }
