@@ -120,6 +120,10 @@ namespace RaptorService
                     {
                         _parts.Remove(existing);
                     }
+                    else
+                    {
+                        return;
+                    }
                 }
                 _parts.Add(new Tuple<string, ScannerPartNumber>(file, part));
             }
