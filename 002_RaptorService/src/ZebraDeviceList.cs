@@ -429,14 +429,11 @@ namespace RaptorService
             return this[reader_sn];
         }
 
-        /// <summary>
-        /// Matches on parent_image_id, not parent_scanner_id as the string overload does.
-        /// </summary>
         public Scanner GetChildScanner(uint reader_id)
         {
             foreach (Scanner scanner in this)
             {
-                if (scanner.device_state.parent_image_id == reader_id)
+                if (scanner.device_state.parent_scanner_id == reader_id)
                 {
                     return scanner;
                 }
