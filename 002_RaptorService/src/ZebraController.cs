@@ -1237,7 +1237,9 @@ namespace RaptorService
                 {
                     ScannerDefines.ZebraCommands cmd = (ScannerDefines.ZebraCommands)Enum.Parse(
                         typeof(ScannerDefines.ZebraCommands), fields[0].ToUpper());
-                    if (!BasicCommand(reader_sn, cmd))
+                    // The field is validated as a number but passed on as a serial, so it has to
+                    // be a numeric device serial.
+                    if (!BasicCommand(fields[1], cmd))
                         retStr = "Error.";
                 }
             }
