@@ -173,7 +173,7 @@ namespace Tests
                 Assert.Equal("Front", socket.Next("Front"));
                 socket.Send("206 4 Scanner");
                 Assert.Equal("Success", socket.Next("Success"));
-                socket.Send("snapi_attr_execute_device_beep 3");
+                socket.Send("snapi_attr_execute_device_beep 1234003");
                 Assert.Equal("Error.", socket.Next("Error"));
                 Assert.Contains("Command: SNAPI_ATTR_EXECUTE_DEVICE_BEEP  id: 3", LogText());
                 socket.Send("z 5001 3");
