@@ -117,6 +117,8 @@ namespace Tests
                     Assert.Equal(HttpStatusCode.OK, file.StatusCode);
                     using (var picture = Image.FromStream(file.Content.ReadAsStreamAsync().Result))
                         Assert.Equal(new Size(2, 3), picture.Size);
+                    // Back in decode mode, as the scanner tells after an image.
+                    _service.Device.RaiseNotification(1, TestDevice.ScannerXml("1234004"));
                 }
             }
         }
