@@ -89,7 +89,7 @@ namespace RaptorService
                 _scanners[i] = s;
             }
             // Not awaited, so the write may still be in progress when this method returns.
-            SaveDB();
+            SaveDB().Wait();
         }
 
         public async Task SaveDB()
