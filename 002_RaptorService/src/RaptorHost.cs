@@ -186,7 +186,7 @@ namespace RaptorService
             Get["/api/checkserverstatus"] = V1CheckServerStatus;
 
             Put["/api/v1/traycommand"] = V1TrayCommand;
-            Put["/api/v1/traycommand"] = V1TrayCommand;
+            Put["/api/traycommand"] = V1TrayCommand;
 
             Get["/api/v1/getupdatedetails"] = V1GetWebLinkPCUpdateDetails;
             Get["/api/getupdatedetails"] = V1GetWebLinkPCUpdateDetails;
