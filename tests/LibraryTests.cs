@@ -93,5 +93,23 @@ namespace Tests
             Assert.True(ScannerPartNumber.IsModelImageLocked(ScannerModels.DS3608I));
             Assert.False(ScannerPartNumber.IsModelImageLocked(ScannerModels.DS3608));
         }
+
+        [Fact]
+        public void ReleasePartsCompareScannerFirmware()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "PAADJC06S00-002-R03.DAT"), "");
+            File.WriteAllText(Path.Combine(dir, "readme.txt"), "");
+            var parts = new PartList(dir);
+            Directory.Delete(dir, true);
+            Assert.Equal(ScannerRevCompare.SAME_REV, parts.ComparePart("PAADJC06S00-002-R03"));
+            Assert.Equal(ScannerRevCompare.OLDER_REV, parts.ComparePart("PAADJC06S00-002-R01"));
+            Assert.Equal(ScannerRevCompare.OLDER_REV, parts.ComparePart("PAADJC06S00-001-R09"));
+            Assert.Equal(ScannerRevCompare.OLDER_REV, parts.ComparePart("PAADJC06S00-003-D09"));
+            Assert.Equal(ScannerRevCompare.NEWER_REV, parts.ComparePart("PAADJC06S00-003-R00"));
+            Assert.Equal(ScannerRevCompare.UNKNOWN, parts.ComparePart("PAADSC49S00-001-R00"));
+            Assert.EndsWith("PAADJC06S00-002-R03.DAT", parts.GetFilePath(ScannerModels.DS3608));
+        }
     }
 }
