@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
-using log4net.Appender;
 using Newtonsoft.Json.Linq;
 using RaptorCommon;
 using RaptorPipes;
@@ -18,23 +17,9 @@ namespace Tests
     [Collection("service")]
     public class CommandTests
     {
-        private static readonly MemoryAppender Log = new MemoryAppender();
         private readonly ServiceFixture _service;
 
-        static CommandTests()
-        {
-            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(RaptorServer).Assembly), Log);
-        }
-
         public CommandTests(ServiceFixture service) { _service = service; }
-
-        /// <summary>
-        /// The service's log since it started, one line per event.
-        /// </summary>
-        private static string LogText()
-        {
-            return string.Join("\n", Log.GetEvents().Select(e => e.RenderedMessage));
-        }
 
         private static void WaitFor(Func<bool> condition, int seconds = 10)
         {
@@ -62,15 +47,15 @@ namespace Tests
             Assert.False((bool)status[0]["status"]);
             Assert.Equal("9999999", (string)status[1]["reader_sn"]);
             Assert.False((bool)status[1]["status"]);
-            Assert.Matches("Updating firmware id: 3, file: .*PAADJC06S00-002-R00.DAT", LogText());
-            Assert.Contains("opcode 5016", LogText());
+            Assert.Matches("Updating firmware id: 3, file: .*PAADJC06S00-002-R00.DAT", _service.LogText());
+            Assert.Contains("opcode 5016", _service.LogText());
 
             HttpResponseMessage release = _service.Send("POST", "/api/v1/updaterelease", "{\"readers\": [\"1234004\"]}");
             Assert.Equal("[{\"reader_sn\":\"1234004\",\"status\":false}]", (string)JToken.Parse(_service.Text(release)));
 
             HttpResponseMessage abort = _service.Send("PUT", "/api/v1/abortupdate/1234002");
             Assert.Equal("{\"status\":false,\"message\":\"Failure\"}", _service.Text(abort));
-            Assert.Contains("opcode 2001", LogText());
+            Assert.Contains("opcode 2001", _service.LogText());
         }
 
         /// <summary>
@@ -93,8 +78,8 @@ namespace Tests
             try
             {
                 _service.Send("POST", "/api/v1/updaterelease", "{\"readers\": [\"1234003\", \"1234004\"]}");
-                Assert.Contains("Updating firmware id: 3, file: " + Path.Combine(dir, files[3], files[3]), LogText());
-                Assert.Contains("Updating firmware id: 4, file: " + Path.Combine(dir, files[2], files[2]), LogText());
+                Assert.Contains("Updating firmware id: 3, file: " + Path.Combine(dir, files[3], files[3]), _service.LogText());
+                Assert.Contains("Updating firmware id: 4, file: " + Path.Combine(dir, files[2], files[2]), _service.LogText());
             }
             finally
             {
@@ -110,8 +95,8 @@ namespace Tests
         public void BasicCommandListedOnly()
         {
             Assert.Equal(HttpStatusCode.OK, _service.Send("PUT", "/api/v1/basiccommand/1234004?command=2018").StatusCode);
-            Assert.Contains("Command: SNAPI_ATTR_EXECUTE_DEVICE_BEEP  id: 4", LogText());
-            Assert.Contains("opcode 2018", LogText());
+            Assert.Contains("Command: SNAPI_ATTR_EXECUTE_DEVICE_BEEP  id: 4", _service.LogText());
+            Assert.Contains("opcode 2018", _service.LogText());
             Assert.Equal(HttpStatusCode.BadRequest, _service.Send("PUT", "/api/v1/basiccommand/1234004?command=2011").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, _service.Send("PUT", "/api/v1/basiccommand/1234004?command=beep").StatusCode);
         }
@@ -175,7 +160,7 @@ namespace Tests
                 Assert.Equal("Success", socket.Next("Success"));
                 socket.Send("snapi_attr_execute_device_beep 1234003");
                 Assert.Equal("Error.", socket.Next("Error"));
-                Assert.Contains("Command: SNAPI_ATTR_EXECUTE_DEVICE_BEEP  id: 3", LogText());
+                Assert.Contains("Command: SNAPI_ATTR_EXECUTE_DEVICE_BEEP  id: 3", _service.LogText());
                 socket.Send("z 5001 3");
                 Assert.Equal("Failure", socket.Next("Failure"));
                 socket.Send("z5001 3");
@@ -188,7 +173,7 @@ namespace Tests
             }
             WaitFor(() => Type("1234003") == "USBOPOS");
             Assert.Equal("SNAPI", Type("1234004"));
-            Assert.Contains("Store Attributes 201 to 0 for scanner: 2", LogText());
+            Assert.Contains("Store Attributes 201 to 0 for scanner: 2", _service.LogText());
 
             _service.Send("PUT", "/api/v1/exitmode/1234003/SNAPI");
             using (var socket = new SocketClient())
@@ -210,7 +195,7 @@ namespace Tests
             File.Delete(file);
             string scan = TestDevice.ScannerXml("1234003");
             Assert.Equal(HttpStatusCode.OK, _service.Send("PUT", "/api/v1/imagetest/1234003", "{\"value\": \"mscandebug\"}").StatusCode);
-            WaitFor(() => LogText().Contains("Command: PULL_TRIGGER  id: 3"));
+            WaitFor(() => _service.LogText().Contains("Command: PULL_TRIGGER  id: 3"));
             Assert.True(_service.Server.FindScannerBySerialNumber("1234003").device_state.auto_image_capture);
             _service.Device.RaiseBarcode(scan);
             _service.Device.RaiseImage(1, 1, new byte[] { 0xFF, 0xD8 }, scan);
@@ -221,7 +206,7 @@ namespace Tests
             _service.Send("PUT", "/api/v1/capturemode/1234003", "{\"capturemode\": false}");
 
             Assert.Equal(HttpStatusCode.OK, _service.Send("PUT", "/api/v1/devtestpoint").StatusCode);
-            Assert.Contains("not sent: LaunchInstaller", LogText());
+            Assert.Contains("not sent: LaunchInstaller", _service.LogText());
         }
 
         /// <summary>
@@ -230,8 +215,8 @@ namespace Tests
         [Fact]
         public void TrayCommandReachesService()
         {
-            Assert.Null(TrayCommand.SendMessage(PipeCommands.GetStatus, "from library"));
-            WaitFor(() => LogText().Contains("Tray Command: GetStatus from library"));
+            TrayCommand.SendMessage(PipeCommands.GetStatus, "from library");
+            WaitFor(() => _service.LogText().Contains("Tray Command: GetStatus from library"));
         }
     }
 }

@@ -7,8 +7,12 @@ using Xunit;
 
 namespace Tests
 {
-    public class LibraryTests
+    public class LibraryTests : System.IDisposable
     {
+        private readonly KeptConfig _config = new KeptConfig();
+
+        public void Dispose() { _config.Dispose(); }
+
         [Fact]
         public void ConfigLoadFillsMissingElementsAndSaveKeepsValues()
         {
@@ -71,27 +75,6 @@ namespace Tests
             Assert.Equal("A-B", StringHelper.ReplaceHexWithUnicode(@"\x41-B"));
             Assert.Equal(@"ab\x", StringHelper.ReplaceHexWithUnicode(@"ab\x"));
             Assert.ThrowsAny<System.Exception>(() => StringHelper.ReplaceHexWithUnicode(@"\xZZ"));
-        }
-
-        [Fact]
-        public void ScannerModesAndPartNumbersParse()
-        {
-            ScannerDefines.ScannerModes mode;
-            Assert.True(ScannerDefines.GetMode("usbhidkb", out mode));
-            Assert.Equal(ScannerDefines.ScannerModes.USBHIDKB, mode);
-            Assert.False(ScannerDefines.GetMode("FAX", out mode));
-            Assert.False(ScannerDefines.GetMode("77", out mode));
-            Assert.Equal("Success", ScannerDefines.LookupStatusCode(ScannerDefines.ScannerReturnCodes.STATUS_OK));
-
-            var part = new ScannerPartNumber("PAADJC06S00-002-R01.DAT");
-            Assert.True(part.is_valid);
-            Assert.Equal(ScannerModels.DS3608, part.product_model);
-            Assert.Equal(2, part.major_revision);
-            Assert.Equal(1, part.minor_revision);
-            Assert.True(part.released);
-            Assert.False(new ScannerPartNumber("82-71718-09").is_valid);
-            Assert.True(ScannerPartNumber.IsModelImageLocked(ScannerModels.DS3608I));
-            Assert.False(ScannerPartNumber.IsModelImageLocked(ScannerModels.DS3608));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using CoreScanner;
+using log4net.Appender;
 using RaptorCommon;
 using RaptorService;
 using WebSocketSharp;
@@ -20,15 +21,26 @@ namespace Tests
     {
         public const string Url = "http://localhost:8090";
         public readonly TestDevice Device;
+        public readonly MemoryAppender Log = new MemoryAppender();
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(90) };
         private readonly TestService _service = new TestService();
+        private readonly KeptConfig _config = new KeptConfig();
 
         public ServiceFixture()
         {
-            WriteConfig("<Debug>MockDevice</Debug><ResetDelay>200</ResetDelay>");
-            Device = new TestDevice();
-            typeof(global::RaptorService.RaptorService).GetField("_scanner", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_service, Device);
-            _service.Start();
+            try
+            {
+                log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(RaptorServer).Assembly), Log);
+                WriteConfig("<Debug>MockDevice</Debug><ResetDelay>200</ResetDelay>");
+                Device = new TestDevice();
+                typeof(global::RaptorService.RaptorService).GetField("_scanner", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_service, Device);
+                _service.Start();
+            }
+            catch
+            {
+                _config.Dispose();
+                throw;
+            }
         }
 
         public static void WriteConfig(string elements)
@@ -36,6 +48,14 @@ namespace Tests
             Directory.CreateDirectory(ConfigManager.GetProgramDataPath());
             File.WriteAllText(Path.Combine(ConfigManager.GetProgramDataPath(), "ServerConfig.xml"),
                 "<?xml version=\"1.0\"?><ConfigInfo>" + elements + "</ConfigInfo>");
+        }
+
+        /// <summary>
+        /// The service's log since it started, one line per event.
+        /// </summary>
+        public string LogText()
+        {
+            return string.Join("\n", Array.ConvertAll(Log.GetEvents(), e => e.RenderedMessage));
         }
 
         public RaptorServer Server { get { return global::RaptorService.RaptorService.GetController(); } }
@@ -54,14 +74,39 @@ namespace Tests
 
         public void Dispose()
         {
-            _service.Stop();
-            Http.Dispose();
+            try
+            {
+                _service.Stop();
+                Http.Dispose();
+            }
+            finally
+            {
+                _config.Dispose();
+            }
         }
 
         private class TestService : global::RaptorService.RaptorService
         {
             public void Start() { OnStart(new string[0]); }
             public void Stop() { OnStop(); }
+        }
+    }
+
+    /// <summary>
+    /// Puts back the ServerConfig.xml that was in the program data folder when it was made, or
+    /// removes the file when there was none.
+    /// </summary>
+    public class KeptConfig : IDisposable
+    {
+        private static readonly string ConfigFile = Path.Combine(ConfigManager.GetProgramDataPath(), "ServerConfig.xml");
+        private readonly byte[] _found = File.Exists(ConfigFile) ? File.ReadAllBytes(ConfigFile) : null;
+
+        public void Dispose()
+        {
+            if (_found == null)
+                File.Delete(ConfigFile);
+            else
+                File.WriteAllBytes(ConfigFile, _found);
         }
     }
 

@@ -7,8 +7,12 @@ using Xunit;
 
 namespace Tests
 {
-    public class StartTests
+    public class StartTests : IDisposable
     {
+        private readonly KeptConfig _config = new KeptConfig();
+
+        public void Dispose() { _config.Dispose(); }
+
         /// <summary>
         /// Job 1: the README's start under mono-service serves the API and the simulated scanners,
         /// greets websocket clients, and on SIGTERM tells them it shuts down and exits.

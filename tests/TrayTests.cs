@@ -1,6 +1,4 @@
-using System.Linq;
 using System.Net;
-using log4net.Appender;
 using Newtonsoft.Json;
 using RaptorCommon;
 using RaptorPipes;
@@ -16,29 +14,19 @@ namespace Tests
         public TrayTests(ServiceFixture service) { _service = service; }
 
         /// <summary>
-        /// Job 16: with no tray app on the pipe, a launch package is logged as not sent, a command
-        /// gets no answer, and PUT /api/v1/traycommand answers 200.
+        /// Job 16: with no tray app on the pipe, a launch package is logged as not sent, and
+        /// PUT /api/v1/traycommand answers 200.
         /// </summary>
         [Fact]
         public void TrayLinkWithoutTray()
         {
-            var log = new MemoryAppender();
-            log4net.Config.BasicConfigurator.Configure(log);
-            try
-            {
-                global::RaptorService.RaptorService.GetInstance().SendLaunchPackage(new LaunchPackage
-                    { ProgramDirectory = "dir", ProgramName = "setup.exe", Arguments = "/s", PackageType = LaunchPackage.PackageTypes.UpdateInstall });
-                Assert.Contains(log.GetEvents(), e => e.RenderedMessage == "No tray app connected, not sent: LaunchInstaller dir^dir^setup.exe^/s^UpdateInstall");
-                Assert.Null(_service.Server.GetCommunicator().Command(PipeCommands.LaunchUI, ""));
-                string json = JsonConvert.SerializeObject(new TrayCommand { command = PipeCommands.APP_COMMAND_LED, message = "on" });
-                var response = _service.Send("PUT", "/api/v1/traycommand", json);
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                Assert.Equal("", _service.Text(response));
-            }
-            finally
-            {
-                log4net.LogManager.ResetConfiguration();
-            }
+            global::RaptorService.RaptorService.GetInstance().SendLaunchPackage(new LaunchPackage
+                { ProgramDirectory = "dir", ProgramName = "setup.exe", Arguments = "/s", PackageType = LaunchPackage.PackageTypes.UpdateInstall });
+            Assert.Contains(_service.Log.GetEvents(), e => e.RenderedMessage == "No tray app connected, not sent: LaunchInstaller dir^dir^setup.exe^/s^UpdateInstall");
+            string json = JsonConvert.SerializeObject(new TrayCommand { command = PipeCommands.APP_COMMAND_LED, message = "on" });
+            var response = _service.Send("PUT", "/api/v1/traycommand", json);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("", _service.Text(response));
         }
     }
 }

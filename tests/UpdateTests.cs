@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using log4net.Appender;
 using Newtonsoft.Json.Linq;
 using RaptorCommon;
 using Xunit;
@@ -66,8 +65,6 @@ namespace Tests
             int port = FreePort();
             string original = SetUpdateConfig("http://127.0.0.1:" + port + "/wlpc_vers.xml");
             Process server = StartStandIn(port, "1.0.1");
-            var log = new MemoryAppender();
-            log4net.Config.BasicConfigurator.Configure(log);
             try
             {
                 using (var socket = new SocketClient())
@@ -78,13 +75,12 @@ namespace Tests
                     socket.Next("\"Unzipping File\"");
                 }
                 string launch = "No tray app connected, not sent: LaunchInstaller " + temp + "^" + temp + "^WebLinkPCSetup.exe^/s^UpdateInstall";
-                Assert.True(SpinWait.SpinUntil(() => log.GetEvents().Any(e => e.RenderedMessage == launch), 10000));
+                Assert.True(SpinWait.SpinUntil(() => _service.Log.GetEvents().Any(e => e.RenderedMessage == launch), 10000));
                 Assert.Equal("Stand-in installer: a text file, packed into the update zip as WebLinkPCSetup.exe.\n", File.ReadAllText(temp + "WebLinkPCSetup.exe"));
                 Assert.True(File.Exists(temp + "setup.iss"));
             }
             finally
             {
-                log4net.LogManager.ResetConfiguration();
                 Stop(server);
                 SetUpdateConfig(original);
             }

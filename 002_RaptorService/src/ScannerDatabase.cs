@@ -88,7 +88,7 @@ namespace RaptorService
             {
                 _scanners[i] = s;
             }
-            // Not awaited, so the write may still be in progress when this method returns.
+            // Waited for, so the write is finished when this method returns.
             SaveDB().Wait();
         }
 

@@ -21,7 +21,6 @@ namespace RaptorService
             value = string.Empty;
             using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
             {
-                reader.DtdProcessing = DtdProcessing.Prohibit;
                 string element = string.Empty;
                 while (reader.Read())
                 {

@@ -18,8 +18,6 @@ namespace Fleck
         public WebSocketServer(int port, string location)
         {
             var uri = new Uri(location);
-            if (uri.Scheme != "ws")
-                throw new NotSupportedException("Only ws:// locations are supported: " + location);
             _location = location;
             _path = uri.AbsolutePath;
             IPAddress address = uri.Host == "localhost" ? IPAddress.Loopback : IPAddress.Parse(uri.Host);

@@ -19,8 +19,7 @@ namespace Nancy;
 
 /// <summary>
 /// A route path such as "/api/Image/{ImageID:int}.{ImageType}" or "/setting/{option?}/{sn:serialnumber}".
-/// Each segment becomes a case-insensitive regex; a lone {name?} segment may be left out anywhere;
-/// an unclosed '{' runs to the end of its segment.
+/// Each segment becomes a case-insensitive regex; a lone {name?} segment may be left out anywhere.
 /// </summary>
 internal sealed class RoutePattern
 {
@@ -43,7 +42,7 @@ internal sealed class RoutePattern
     {
         var segment = new Segment();
         var regex = "^";
-        foreach (Match m in Regex.Matches(text, "\\{([^}]*)(?:\\}|$)|[^{]+"))
+        foreach (Match m in Regex.Matches(text, "\\{([^}]*)\\}|[^{]+"))
         {
             if (!m.Groups[1].Success) { regex += Regex.Escape(m.Value); continue; }
             var body = m.Groups[1].Value;
@@ -187,21 +186,15 @@ internal sealed class NancyEngine : INancyEngine
         Route best = null;
         int bestScore = -1;
         Dictionary<string, object> bestCaptures = null;
-        var otherMethods = new SortedSet<string>();
         foreach (var route in routes)
         {
             var captures = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             int score = route.Pattern.Match(url, captures);
             if (score < 0) continue;
-            if (route.Method != request.Method && !(request.Method == "HEAD" && route.Method == "GET")) otherMethods.Add(route.Method);
-            else if (score > bestScore) { best = route; bestScore = score; bestCaptures = captures; }   // ties: first defined wins
+            if (route.Method != request.Method && !(request.Method == "HEAD" && route.Method == "GET")) continue;
+            if (score > bestScore) { best = route; bestScore = score; bestCaptures = captures; }   // ties: first defined wins
         }
-        if (best == null)
-        {
-            if (otherMethods.Count == 0) return HttpStatusCode.NotFound;
-            var allowed = new Response().WithHeader("Allow", string.Join(", ", otherMethods));
-            return request.Method == "OPTIONS" ? allowed : allowed.WithStatusCode(HttpStatusCode.MethodNotAllowed);
-        }
+        if (best == null) return HttpStatusCode.NotFound;
 
         var parameters = new DynamicDictionary();
         foreach (var kv in bestCaptures) parameters[kv.Key] = kv.Value;

@@ -18,7 +18,7 @@ namespace Nancy;
 public enum HttpStatusCode
 {
     OK = 200, Created = 201, Accepted = 202, NoContent = 204, MovedPermanently = 301, Found = 302, NotModified = 304,
-    BadRequest = 400, Unauthorized = 401, Forbidden = 403, NotFound = 404, MethodNotAllowed = 405, Conflict = 409,
+    BadRequest = 400, Unauthorized = 401, Forbidden = 403, NotFound = 404, Conflict = 409,
     InternalServerError = 500, NotImplemented = 501, ServiceUnavailable = 503
 }
 
