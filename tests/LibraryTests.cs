@@ -36,6 +36,14 @@ namespace Tests
             File.WriteAllText(file, "not xml");
             Assert.False(again.LoadConfig());
             Assert.Equal("8090", again.config.ServerPort);
+
+            // A first run writes the defaults; a save that cannot be written is not passed over.
+            File.Delete(file);
+            Assert.True(new ConfigManager().LoadConfig());
+            Assert.Contains("<ServerPort>8090</ServerPort>", File.ReadAllText(file));
+            typeof(ConfigManager).GetField("_XMLFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(again, Path.Combine(file + ".missing", "ServerConfig.xml"));
+            Assert.ThrowsAny<IOException>(() => again.SaveConfig());
         }
 
         [Fact]

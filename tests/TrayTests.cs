@@ -15,7 +15,7 @@ namespace Tests
 
         /// <summary>
         /// Job 16: with no tray app on the pipe, a launch package is logged as not sent, and
-        /// PUT /api/v1/traycommand answers 200.
+        /// PUT /api/v1/traycommand answers 200; a tray's pipe that never connected disconnects.
         /// </summary>
         [Fact]
         public void TrayLinkWithoutTray()
@@ -27,6 +27,7 @@ namespace Tests
             var response = _service.Send("PUT", "/api/v1/traycommand", json);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("", _service.Text(response));
+            new ClientPipe(".", "NoSuchPipe").Disconnect();
         }
     }
 }

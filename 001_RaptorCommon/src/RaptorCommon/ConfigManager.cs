@@ -143,12 +143,7 @@ namespace RaptorCommon
                 {
                     Directory.CreateDirectory(ConfigManager.GetProgramDataPath());
                 }
-                lock (ServerConfigAccessLock)
-                {
-                    using (FileStream fs = File.Create(_XMLFile))
-                    {
-                    }
-                }
+                SaveConfig();
             }
             // deserialize the file if it exists
             if (File.Exists(_XMLFile))
@@ -197,7 +192,7 @@ namespace RaptorCommon
                     try
                     {
                         // Overwrites the whole file; a failure partway can leave it truncated, and
-                        // errors are not reported to the caller.
+                        // the error goes on to the caller.
                         using (TextWriter writer = new StreamWriter(_XMLFile))
                         {
                             serializer.Serialize(writer, config);
@@ -205,6 +200,7 @@ namespace RaptorCommon
                     }
                     catch (Exception ex)
                     {
+                        throw;
                     }
                 }
             }

@@ -84,9 +84,9 @@ namespace RaptorPipes
             // Each completed read hands its buffer to one continuation, which starts the next read
             // only after decoding, so messages arrive in order and no two reads overlap.
             m_PipeStream.ReadAsync(buffer, 0, MaxLen).ContinueWith((t) => {
-                int readBytes = t.Result;
-                // A zero-byte read means the other end closed the pipe; reading stops here and
-                // listeners get PipeClosedEvent.
+                int readBytes = ( t.IsFaulted || t.IsCanceled ) ? 0 : t.Result;
+                // A zero-byte or failed read means the pipe is closed or broken; reading stops
+                // here and listeners get PipeClosedEvent.
                 if (readBytes == 0)
                 {
                     m_PipeStream?.Close();
@@ -99,10 +99,17 @@ namespace RaptorPipes
                 {
                     DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer( typeof( PipeCommand )) ;
                     // Only the bytes actually read are decoded; one read is assumed to hold
-                    // exactly one whole JSON command of at most MaxLen bytes.
-                    using( var outputMemoryStream = new MemoryStream( buffer, 0, readBytes ))
+                    // exactly one whole JSON command of at most MaxLen bytes. A read that does not
+                    // decode, or whose handler fails, is dropped and reading goes on.
+                    try
                     {
-                        ReadDataEvent.Invoke( this, new PipeEventArgs((PipeCommand)dataContractJsonSerializer.ReadObject( outputMemoryStream ))) ; 
+                        using( var outputMemoryStream = new MemoryStream( buffer, 0, readBytes ))
+                        {
+                            ReadDataEvent.Invoke( this, new PipeEventArgs((PipeCommand)dataContractJsonSerializer.ReadObject( outputMemoryStream ))) ; 
+                        }
+                    }
+                    catch( Exception )
+                    {
                     }
                 }
 

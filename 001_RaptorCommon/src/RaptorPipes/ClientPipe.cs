@@ -31,7 +31,8 @@ namespace RaptorPipes
 
         public void Disconnect()
         {
-            cts.Cancel();
+            cts?.Cancel();
+            Close();
         }
 
         // Connect to the server
@@ -41,7 +42,7 @@ namespace RaptorPipes
             SetPipeStream(m_Pipe);
 
             cts = new CancellationTokenSource();
-            m_Pipe.ConnectAsync(cts.Token).ContinueWith(t =>
+            m_Pipe.ConnectAsync(timeout > 0 ? timeout : Timeout.Infinite, cts.Token).ContinueWith(t =>
             {
                 try
                 {

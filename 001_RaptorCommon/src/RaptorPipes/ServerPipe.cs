@@ -82,7 +82,8 @@ namespace RaptorPipes
             }
             catch
             {
-
+                // Disposed or failed while waiting: no client, so no connection event and no read
+                return;
             }
 
 
