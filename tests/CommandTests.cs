@@ -31,8 +31,8 @@ namespace Tests
 
         /// <summary>
         /// Job 12: an uploaded firmware file named for the DS3608 goes to that reader (the device
-        /// refuses the opcode), an unknown serial is reported false; release and abort reach the
-        /// device too.
+        /// refuses the opcode), an unknown serial is reported false, a package file that cannot
+        /// be extracted is not sent; release and abort reach the device too.
         /// </summary>
         [Fact]
         public void FirmwareUpdateReleaseAndAbort()
@@ -49,6 +49,15 @@ namespace Tests
             Assert.False((bool)status[1]["status"]);
             Assert.Matches("Updating firmware id: 3, file: .*PAADJC06S00-002-R00.DAT", _service.LogText());
             Assert.Contains("opcode 5016", _service.LogText());
+
+            var zip = new MemoryStream();
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+                archive.CreateEntry("sub/PAADJC06S00-002-R00.DAT");
+            form = new MultipartFormDataContent();
+            form.Add(new StringContent("1234003"), "readers");
+            form.Add(new ByteArrayContent(zip.ToArray()), "firmware", "package.zip");
+            Assert.False((bool)JArray.Parse((string)JToken.Parse(_service.Text(_service.Http.PostAsync("/api/v1/updatereaders", form).Result)))[0]["status"]);
+            Assert.DoesNotMatch("Updating firmware id: 3, file: .*/sub/PAADJC06S00-002-R00.DAT", _service.LogText());
 
             HttpResponseMessage release = _service.Send("POST", "/api/v1/updaterelease", "{\"readers\": [\"1234004\"]}");
             Assert.Equal("[{\"reader_sn\":\"1234004\",\"status\":false}]", (string)JToken.Parse(_service.Text(release)));
@@ -110,8 +119,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 14: a programming barcode from a code or from attributes is served as a JPEG that
-        /// decodes to the encoded string; an unknown tag is not found.
+        /// Job 14: a programming barcode from a code or from attributes (a true value also for an
+        /// attribute with no list of values) is served as a JPEG that decodes to the encoded
+        /// string; an unknown tag is not found.
         /// </summary>
         [Fact]
         public void ProgrammingBarcodes()
@@ -122,6 +132,13 @@ namespace Tests
 
             url = _service.Text(_service.Send("PUT", "/api/v1/bc", "{\"attributes\": [{\"id\": \"235\", \"value\": \"Data Suffix1\"}, {\"id\": \"105\", \"value\": \"13\"}]}"));
             Assert.Equal("N00EB010690D", Decode(url));
+
+            var attribute = _service.Server.zebraAttributes.Find(a => a.ID == "94");
+            var values = attribute.En;
+            attribute.En = null;
+            url = _service.Text(_service.Send("PUT", "/api/v1/bc", "{\"attributes\": [{\"id\": \"94\", \"value\": \"true\"}]}"));
+            attribute.En = values;
+            Assert.Equal("N005E1", Decode(url));
 
             Assert.Equal(HttpStatusCode.NotFound, _service.Http.GetAsync("/api/v1/bci/AAAAAAAAAAAA").Result.StatusCode);
         }
@@ -158,7 +175,7 @@ namespace Tests
                 Assert.Equal("Front", socket.Next("Front"));
                 socket.Send("206 4 Scanner");
                 Assert.Equal("Success", socket.Next("Success"));
-                socket.Send("snapi_attr_execute_device_beep 1234003");
+                socket.Send("snapi_attr_execute_device_beep 3");
                 Assert.Equal("Error.", socket.Next("Error"));
                 Assert.Contains("Command: SNAPI_ATTR_EXECUTE_DEVICE_BEEP  id: 3", _service.LogText());
                 socket.Send("z 5001 3");

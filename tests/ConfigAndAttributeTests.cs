@@ -74,13 +74,20 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 5: read (also without logging), set one attribute, a batch with an id not in the
-        /// table left out, values outside the range or enumeration refused, and the init list
-        /// with its progress events.
+        /// Job 5: the attribute table read with numeric ids too, read (also without logging), set
+        /// one attribute, a batch with an id not in the table left out, values outside the range
+        /// or enumeration refused, and the init list with its progress events.
         /// </summary>
         [Fact]
         public void AttributesGetSetBatchAndInit()
         {
+            string file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(file, "[{\"id\": 94, \"title\": \"Transmit No Read Message\"}]");
+            System.Collections.Generic.List<RaptorService.ZebraAttribute> table = null;
+            RaptorService.RaptorServer.LoadJsonFile(file, ref table);
+            System.IO.File.Delete(file);
+            Assert.Equal("94", table.Single().ID);
+
             JArray read = Settings("1234003", "206,534");
             Assert.Equal("534", (string)read[1]["setting"]);
             Assert.Equal("1234003", (string)read[1]["value"]);

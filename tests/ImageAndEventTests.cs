@@ -56,7 +56,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 8: the rules file reaches the device as the "ADF Rules" attribute in hex text.
+        /// Job 8: the rules file reaches the device as the "ADF Rules" attribute in hex text, also
+        /// when it holds one byte or none.
         /// </summary>
         [Fact]
         public void SetAdfSendsRulesAsHexText()
@@ -64,6 +65,10 @@ namespace Tests
             HttpResponseMessage response = SendFile(HttpMethod.Put, "/api/v1/setadf/1234003", "ADF", new byte[] { 0x41, 0x0A, 0xFE });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("0X41 0X0A 0XFE ", _service.Server.zebraAttributes.Find(a => a.Title == "ADF Rules").Source);
+            SendFile(HttpMethod.Put, "/api/v1/setadf/1234003", "ADF", new byte[] { 0x41 });
+            Assert.Equal("0X41 ", _service.Server.zebraAttributes.Find(a => a.Title == "ADF Rules").Source);
+            Assert.Equal(HttpStatusCode.OK, SendFile(HttpMethod.Put, "/api/v1/setadf/1234003", "ADF", new byte[0]).StatusCode);
+            Assert.Equal("", _service.Server.zebraAttributes.Find(a => a.Title == "ADF Rules").Source);
         }
 
         /// <summary>
@@ -147,7 +152,8 @@ namespace Tests
 
         /// <summary>
         /// An X-Mode decode report gives the data and the bounding box; on the cradle model the
-        /// prefix and both suffixes set on its reader are stripped from value and datalabel.
+        /// prefix and both suffixes set on its reader are stripped from value and datalabel, also
+        /// from a barcode that is only suffix 2.
         /// </summary>
         [Fact]
         public void XModeReportAndCradleAmbles()
@@ -168,17 +174,21 @@ namespace Tests
                 reader.SetAttribute("106", "B", "0x0a");
                 _service.Device.RaiseBarcode(TestDevice.ScannerXml("1234001", "FLB3678-C100F3WW", "<datalabel>0x09 " + Hex("CD") + " 0x0d 0x0a</datalabel>"));
                 ev = JObject.Parse(client.Next("\"BarcodeEvent\""));
+                _service.Device.RaiseBarcode(TestDevice.ScannerXml("1234001", "FLB3678-C100F3WW", "<datalabel>0x0a</datalabel>"));
+                JObject suffixOnly = JObject.Parse(client.Next("\"BarcodeEvent\""));
                 reader.SetAttribute("235", "B", "0");
                 reader.SetAttribute("105", "B", "0x0d");
                 reader.SetAttribute("106", "B", "0x0d");
                 Assert.Equal("CD", (string)ev["value"]);
                 Assert.Equal(Hex("CD"), (string)ev["barcodedata"]["datalabel"]);
+                Assert.Equal("", (string)suffixOnly["value"]);
             }
         }
 
         /// <summary>
         /// A TIFF image event is cached raw and, with TiffToPng, as PNG under the url sent; a
-        /// document capture packet gives its barcode and its image as PNG.
+        /// document capture packet gives its barcode and its image as PNG, one without an image its
+        /// barcode only.
         /// </summary>
         [Fact]
         public void TiffImageAndDocCaptureCachedAsPng()
@@ -212,12 +222,20 @@ namespace Tests
                 using (var picture = Image.FromStream(png.Content.ReadAsStreamAsync().Result))
                     Assert.Equal(new Size(4, 5), picture.Size);
                 Assert.EndsWith(".png", (string)image["url"]);
+
+                packet.SetLength(0);
+                packet.Write(new byte[5], 0, 5);
+                text("[)>\u001e09\u001dBarCode\u001d0\u001d3\u001dHIJ\u001e\u0004");
+                data = packet.ToArray();
+                data[3] = (byte)(data.Length - 4);
+                _service.Device.RaiseBinary(0xB5, data, TestDevice.ScannerXml("1234003"));
+                Assert.Contains("\"value\":\"HIJ\"", client.Next("\"BarcodeEvent\""));
             }
         }
 
         /// <summary>
         /// Notifications, command responses (cached by id apart) and RMD (firmware) events reach
-        /// the client with the value the program derives from them.
+        /// the client with the value the program derives from them, a failed status with its text.
         /// </summary>
         [Fact]
         public void NotificationCommandResponseAndRmdEvents()
@@ -237,6 +255,10 @@ namespace Tests
                 Assert.Contains("\"value\":\"Session Start\"", client.Next("\"ScanRMDEvent\""));
                 _service.Device.RaiseRMD(13, TestDevice.ScannerXml("1234003", "DS3608", "<status>0</status><progress>50</progress>"));
                 Assert.Contains("\"value\":\"DL Progress: 25\"", client.Next("\"ScanRMDEvent\""));
+                _service.Device.RaiseRMD(16, TestDevice.ScannerXml("1234003", "DS3608", "<status>1</status>"));
+                ev = JObject.Parse(client.Next("\"ScanRMDEvent\""));
+                Assert.Equal("Status: Failure", (string)ev["value"]);
+                Assert.Equal("Failure", (string)ev["message"]);
             }
         }
     }

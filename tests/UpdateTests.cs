@@ -19,25 +19,26 @@ namespace Tests
         public UpdateTests(ServiceFixture service) { _service = service; }
 
         /// <summary>
-        /// Job 15: against the update server stand-in, a newer version is offered and its zip URL
-        /// saved; the same version is current and its details are given; a server that is down
-        /// gives its error.
+        /// Job 15: against the update server stand-in, a newer version is offered, its zip URL
+        /// saved and its details given; the same version is current and has no update details; a
+        /// server that is down gives its error.
         /// </summary>
         [Fact]
         public void UpdateCheckAndDetails()
         {
             int port = FreePort();
-            string original = SetUpdateConfig("http://127.0.0.1:" + port + "/wlpc_vers.xml");
+            string original = SetParamAndSave("UpdateConfig", "http://127.0.0.1:" + port + "/wlpc_vers.xml");
             Process server = StartStandIn(port, "1.0.1");
             try
             {
                 Assert.Equal("[\"1.0.0\",\"1.0.1\"]", _service.Http.GetStringAsync("/api/v1/weblinkpcupdatecheck").Result);
                 Assert.Contains("<UpdateURL>http://127.0.0.1:" + port + "/WebLinkPCUpdate.zip</UpdateURL>",
                     File.ReadAllText(Path.Combine(ConfigManager.GetProgramDataPath(), "ServerConfig.xml")));
+                Assert.Equal("[\"1.0.0\",\"Stand-in update 1.0.1.\"]", _service.Http.GetStringAsync("/api/v1/getupdatedetails").Result);
                 Stop(server);
                 server = StartStandIn(port, "1.0.0");
                 Assert.Equal("[\"Update not available\",\"current\",\"1.0.0\"]", _service.Http.GetStringAsync("/api/v1/weblinkpcupdatecheck").Result);
-                Assert.Equal("[\"1.0.0\",\"Stand-in update 1.0.0.\"]", _service.Http.GetStringAsync("/api/v1/getupdatedetails").Result);
+                Assert.Equal("[\"Update failed.\",\"\"]", _service.Http.GetStringAsync("/api/v1/getupdatedetails").Result);
                 Stop(server);
                 JArray down = JArray.Parse(_service.Http.GetStringAsync("/api/v1/weblinkpcupdatecheck").Result);
                 Assert.Equal(2, down.Count);
@@ -47,14 +48,14 @@ namespace Tests
             finally
             {
                 Stop(server);
-                SetUpdateConfig(original);
+                SetParamAndSave("UpdateConfig", original);
             }
         }
 
         /// <summary>
-        /// Job 15: the update downloads the zip, tells websocket clients of the download and the
-        /// unzip, leaves the installer and response file in the temp folder and hands the launch
-        /// package to the tray link.
+        /// Job 15: a download that does not unzip is not launched; the update downloads the zip,
+        /// tells websocket clients of the download and the unzip, leaves the installer and response
+        /// file in the temp folder and hands the launch package to the tray link.
         /// </summary>
         [Fact]
         public void UpdateDownloadsUnzipsAndLaunches()
@@ -63,10 +64,17 @@ namespace Tests
             File.Delete(temp + "WebLinkPCSetup.exe");
             File.Delete(temp + "setup.iss");
             int port = FreePort();
-            string original = SetUpdateConfig("http://127.0.0.1:" + port + "/wlpc_vers.xml");
+            string original = SetParamAndSave("UpdateConfig", "http://127.0.0.1:" + port + "/wlpc_vers.xml");
             Process server = StartStandIn(port, "1.0.1");
             try
             {
+                SetParamAndSave("UpdateURL", "http://127.0.0.1:" + port + "/wlpc_vers.xml");
+                int sent = Sends();
+                Assert.Equal(HttpStatusCode.OK, _service.Http.GetAsync("/api/v1/weblinkpcupdate").Result.StatusCode);
+                Assert.True(SpinWait.SpinUntil(() => _service.LogText().Contains("UnzipFile failed"), 10000));
+                Thread.Sleep(1000);
+                Assert.Equal(sent, Sends());
+
                 using (var socket = new SocketClient())
                 {
                     _service.Http.GetStringAsync("/api/v1/weblinkpcupdatecheck").Wait();
@@ -82,8 +90,13 @@ namespace Tests
             finally
             {
                 Stop(server);
-                SetUpdateConfig(original);
+                SetParamAndSave("UpdateConfig", original);
             }
+        }
+
+        private int Sends()
+        {
+            return _service.Log.GetEvents().Count(e => e.RenderedMessage.StartsWith("Sending with this file path"));
         }
 
         private static int FreePort()
@@ -112,13 +125,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Sets UpdateConfig and saves the config as the program does when the exit mode is set;
-        /// returns the value it had.
+        /// Sets a config parameter and saves the config as the program does when the exit mode is
+        /// set; returns the value it had.
         /// </summary>
-        private string SetUpdateConfig(string url)
+        private string SetParamAndSave(string name, string value)
         {
-            string original = (string)JObject.Parse(_service.Http.GetStringAsync("/api/v1/serverconfig").Result)["UpdateConfig"];
-            _service.Send("PUT", "/api/v1/setserverparam", new JObject { ["paramName"] = "UpdateConfig", ["paramValue"] = url }.ToString());
+            string original = (string)JObject.Parse(_service.Http.GetStringAsync("/api/v1/serverconfig").Result)[name];
+            _service.Send("PUT", "/api/v1/setserverparam", new JObject { ["paramName"] = name, ["paramValue"] = value }.ToString());
             string mode = (string)JObject.Parse(_service.Http.GetStringAsync("/api/v1/exitmode").Result)["mode"];
             Assert.Equal(HttpStatusCode.OK, _service.Send("PUT", "/api/v1/exitmode/" + mode).StatusCode);
             return original;

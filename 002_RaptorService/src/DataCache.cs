@@ -102,11 +102,9 @@ namespace RaptorService
         public bool CheckModeSwitchFromCache(String scanner_id )
         {
             log.Info(String.Format("Checking Mode Switch in Cache. id: {0}, cache size {1}", scanner_id.ToString(), _datacache.GetCount()));
-            // Contains followed by Remove is two separate calls, so two concurrent callers may
-            // both see true.
-            if (_datacache.Contains("ModeSwitch" + scanner_id.ToString()))
+            // Remove takes the entry in one call, so of two concurrent callers only one sees true.
+            if (_datacache.Remove("ModeSwitch" + scanner_id.ToString()) != null)
             {
-                _datacache.Remove("ModeSwitch" + scanner_id.ToString());
                 return true;
             }
             else

@@ -163,6 +163,7 @@ namespace RaptorService
                     catch (IOException ioe)
                     {
                         _logger.Error(ioe.Message);
+                        result = "";
                     }
                     catch (Exception ex)
                     {

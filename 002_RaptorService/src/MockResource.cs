@@ -216,7 +216,7 @@ namespace RaptorService
             if (GetScanner(inxml, out scanner))
             {
                 int[] attribute_ids = GetAttributes(inxml);
-                out_xml = string.Format("<?xml version=\"1.0\" encoding=\"UTF - 8\"?>\r\n<outArgs>\r\n  <scannerID>{0}</scannerID>\r\n  <arg-xml>\r\n\t  <modelnumber>{1}</modelnumber>\r\n\t  <serialnumber>{2}</serialnumber>\r\n\t  <GUID></GUID>\r\n\t  <response>\r\n\t\t  <opcode>{3}</opcode>\r\n\t\t  <attrib_list>", scanner.id, scanner.model, scanner.serialnumber, opcode);
+                out_xml = string.Format("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<outArgs>\r\n  <scannerID>{0}</scannerID>\r\n  <arg-xml>\r\n\t  <modelnumber>{1}</modelnumber>\r\n\t  <serialnumber>{2}</serialnumber>\r\n\t  <GUID></GUID>\r\n\t  <response>\r\n\t\t  <opcode>{3}</opcode>\r\n\t\t  <attrib_list>", scanner.id, scanner.model, scanner.serialnumber, opcode);
                 foreach (int attribute_id in attribute_ids)
                 {
                     out_xml += scanner.GetAttributeXML(attribute_id);

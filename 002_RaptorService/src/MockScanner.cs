@@ -371,7 +371,7 @@ namespace RaptorService
 
         public string GetAttributeValues(int[] attributes)
         {
-            string response = "<?xml version=\"1.0\" encoding=\"UTF - 8\"?><outArgs>  <scannerID>5</scannerID>  <arg-xml>    <modelnumber>DS3678-DP2F003VZWW</modelnumber>    <serialnumber>170685230D0015  </serialnumber>    <GUID></GUID>    <response>      <opcode>5001</opcode>      <attrib_list>        <attribute>          <id>235</id>          <name></name>          <datatype>B</datatype>          <permission>RWP</permission>          <value>0</value>        </attribute>      </attrib_list>    </response>  </arg-xml></outArgs>";
+            string response = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><outArgs>  <scannerID>5</scannerID>  <arg-xml>    <modelnumber>DS3678-DP2F003VZWW</modelnumber>    <serialnumber>170685230D0015  </serialnumber>    <GUID></GUID>    <response>      <opcode>5001</opcode>      <attrib_list>        <attribute>          <id>235</id>          <name></name>          <datatype>B</datatype>          <permission>RWP</permission>          <value>0</value>        </attribute>      </attrib_list>    </response>  </arg-xml></outArgs>";
 
             XmlDocument doc = new XmlDocument();
             // The returned text is a fixed sample reparsed and rewritten by XmlWriter, so it does

@@ -181,16 +181,14 @@ namespace RaptorService
 
 		private int ConvertValueToInt(ProgrammingAttribute input)
 		{
-			if (input.attrib.En == null)
+			if (input.attrib.En != null)
 			{
-				return -1;
-			}
-
-			foreach (En entry in input.attrib.En)
-			{
-				if (entry.Text == input.Value)
+				foreach (En entry in input.attrib.En)
 				{
-					return int.Parse(entry.Value);
+					if (entry.Text == input.Value)
+					{
+						return int.Parse(entry.Value);
+					}
 				}
 			}
 			switch (input.Value.ToLower())

@@ -27,8 +27,8 @@ namespace RaptorService
 
 		/// <summary>
 		/// Shared across all calls to RandomString; one instance avoids repeated seeds when tags
-		/// are generated in quick succession. Random is not thread safe, so concurrent barcode
-		/// generation shares its state.
+		/// are generated in quick succession. Random is not thread safe, so RandomString takes it
+		/// under a lock.
 		/// </summary>
 		private static Random _random = new Random();
 
@@ -218,6 +218,11 @@ namespace RaptorService
 			{
 				_logger.Info("Exception running installer: " + ex.Message);
 			}
+			finally
+			{
+				p.Dispose();
+				out_event.Dispose();
+			}
 			_logger.Info("Install finished");
 		}
 
@@ -288,7 +293,10 @@ namespace RaptorService
             //create a char array of all alphanumeric chars
             const string chars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             //select the length of the string as 'length'
-            return new string(Enumerable.Repeat(chars, length).Select(s => s[_random.Next(s.Length)]).ToArray());
+            lock (_random)
+            {
+                return new string(Enumerable.Repeat(chars, length).Select(s => s[_random.Next(s.Length)]).ToArray());
+            }
         }
 
 
@@ -303,19 +311,21 @@ namespace RaptorService
 			TimeSpan cutOff = new TimeSpan(0, 0, 15);
 			DateTime cutoffTime = DateTime.Now - cutOff;
 			bool ok = false;
-			var x = new EventLog("Application");
-			var found = x.Entries.Cast<EventLogEntry>()
-				.Where(x1 => x1.TimeGenerated > cutoffTime
-					&& x1.Source == "MsiInstaller"
-					&& x1.Message.Contains("WebLink PC"))
-				.Select(x2 => new { x2.TimeGenerated, x2.Message })
-				.OrderByDescending(x3 => x3.TimeGenerated)
-				.ToList();
-			if (found.Count > 0)
+			using (var x = new EventLog("Application"))
 			{
-				TimeSpan delta = DateTime.Now - found[0].TimeGenerated;
-				_logger.Info("Installer launched " + delta + " ago");
-				ok = true;
+				var found = x.Entries.Cast<EventLogEntry>()
+					.Where(x1 => x1.TimeGenerated > cutoffTime
+						&& x1.Source == "MsiInstaller"
+						&& x1.Message.Contains("WebLink PC"))
+					.Select(x2 => new { x2.TimeGenerated, x2.Message })
+					.OrderByDescending(x3 => x3.TimeGenerated)
+					.ToList();
+				if (found.Count > 0)
+				{
+					TimeSpan delta = DateTime.Now - found[0].TimeGenerated;
+					_logger.Info("Installer launched " + delta + " ago");
+					ok = true;
+				}
 			}
 			return ok;
 		}
@@ -324,12 +334,12 @@ namespace RaptorService
 		#region IDISPOSABLE
 		/// <summary>
 		/// Finalizer fallback. Dispose calls GC.SuppressFinalize, so after an explicit Dispose this
-		/// does not run.
+		/// does not run. It releases no members: they may be unset or already finalized.
 		/// </summary>
 		~RaptorServer()
 		{
 			_logger.Debug("Destructing RaptorServer.");
-			Dispose();
+			Dispose(false);
 		}
 
 
@@ -351,6 +361,12 @@ namespace RaptorService
 		/// </summary>
 		public void Dispose()
 		{
+			Dispose(true);
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (!disposing) return;
 			_logger.Debug("Disposing RaptorController.");
             _devices.Dispose();
 			_socketController.IncomingMessage -= OnMessageReceived;

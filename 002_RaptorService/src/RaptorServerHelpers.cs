@@ -100,8 +100,8 @@ namespace RaptorService
                 return ((string)reader.Value).TrimStart('~');
             }
           
-            // Non-string tokens such as numbers pass through unchanged.
-            return reader.Value;
+            // Non-string tokens such as numbers are given as their invariant text.
+            return reader.Value == null ? null : Convert.ToString(reader.Value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

@@ -244,13 +244,14 @@ namespace RaptorService
         private string filename;
 
         /// <summary>
-        /// Copies the reader's properties; scanner_id and filename are not set here and stay 0 and
-        /// null.
+        /// Copies the reader's properties and takes its id as scanner_id; filename is not set here
+        /// and stays null.
         /// </summary>
         public ZebraFirmware(Scanner scanner, IRaptorService service)
 			: base(service)
 		{
 			this.id = scanner.id;
+			this.scanner_id = scanner.id;
 			this.device_state = scanner.device_state;
 			this.mfgDate = scanner.mfgDate;
 			this.firmware = scanner.firmware;

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Json;
+using System.Threading;
 using static RaptorCommon.ConfigManager;
 
 namespace RaptorService
@@ -104,9 +105,10 @@ namespace RaptorService
 					{
 						_logger.Info(port + " Open");
 						// One count covers both servers, so AllSocketsDisconnected fires only once
-						// neither port has a client left.
-						_connectionCount++;
-						server.AllSockets.Add(socket);
+						// neither port has a client left. The two servers' threads change the count
+						// and the lists, so both are changed atomically or under the list's lock.
+						Interlocked.Increment(ref _connectionCount);
+						lock (server.AllSockets) server.AllSockets.Add(socket);
 						// A client is identified by its remote TCP port, the same value
 						// Send(message, port) looks up.
 						SocketConnect?.Invoke(this, new WebsocketConnectionEventAgs(socket.ConnectionInfo.ClientPort));
@@ -114,15 +116,15 @@ namespace RaptorService
 					socket.OnClose = () =>
 					{
 						_logger.Info(port + " Close");
-						_connectionCount--;
+						int remaining = Interlocked.Decrement(ref _connectionCount);
 						SocketDisconnect?.Invoke(this, new WebsocketConnectionEventAgs(socket.ConnectionInfo.ClientPort));
-						if (_connectionCount == 0)
+						if (remaining == 0)
 						{
 							AllSocketsDisconnected?.Invoke(this, new EventArgs());
 						}
 						// The socket is removed only after the events are raised, so it is still
 						// in AllSockets while disconnect handlers run.
-						server.AllSockets.Remove(socket);
+						lock (server.AllSockets) server.AllSockets.Remove(socket);
 					};
 					socket.OnMessage = message =>
 					{
@@ -166,13 +168,15 @@ namespace RaptorService
 			if (WsCmdServer == null) return;
 
             // An unknown port sends nothing and raises no error.
-            WsCmdServer?.AllSockets.Find(e => e.ConnectionInfo.ClientPort == port)?.Send(message);
+            IWebSocketConnection socket;
+            lock (WsCmdServer.AllSockets) socket = WsCmdServer.AllSockets.Find(e => e.ConnectionInfo.ClientPort == port);
+            socket?.Send(message);
 		}
 
 		public void SendAll(string message)
 		{
 			if (WsCmdServer == null) return;
-			WsCmdServer.AllSockets.ForEach(s => s.Send(message));
+			WsCmdServer.SendAll(message);
 		}
 		/// <summary>
 		/// This overload uses DataContractJsonSerializer, not Json.NET, so dates come out as
@@ -207,14 +211,19 @@ namespace RaptorService
 		public void SendAll(MemoryStream message)
 		{
 			// GetBuffer returns the whole buffer, which can be longer than the data written, so
-			// the trailing zero bytes are trimmed; ToList copies the list so it can change while
-			// sending.
-			AllSockets.ToList().ForEach(s => s.Send(System.Text.Encoding.UTF8.GetString(message.GetBuffer()).TrimEnd('\0')));
+			// the trailing zero bytes are trimmed; the list is copied under its lock so it can
+			// change while sending.
+			Sockets().ForEach(s => s.Send(System.Text.Encoding.UTF8.GetString(message.GetBuffer()).TrimEnd('\0')));
 		}
 
 		public void SendAll(string message)
 		{
-			AllSockets.ForEach(s => s.Send(message));
+			Sockets().ForEach(s => s.Send(message));
+		}
+
+		private List<IWebSocketConnection> Sockets()
+		{
+			lock (AllSockets) return AllSockets.ToList();
 		}
 
 	}

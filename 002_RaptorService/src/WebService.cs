@@ -140,7 +140,7 @@ namespace RaptorService
                 var updatedVersion = new Version(versionNode[0].InnerText);
                 bool isAvailable = CompareAppVersions(currentVersion, updatedVersion);
 
-                if (isAvailable)
+                if (!isAvailable)
                 {
                     updateresult = new string[] { DownloadConfigs.FailedToGetUpdateDetails, errorMsg };
                 }
@@ -270,12 +270,12 @@ namespace RaptorService
             else
             {
                 _socketController.SendAll(socketData);
-                UnzipFile();
-                ExecuteFile();
+                if (UnzipFile())
+                    ExecuteFile();
             }
         }
 
-        private void UnzipFile()
+        private bool UnzipFile()
         {
             WebsocketEventData socketData = new WebsocketEventData(DownloadSrcEvents.UpdateWebLinkPC, downloadProgress.ToString(), DownloadStatus.UnzippingFile);
             _socketController.SendAll(socketData);
@@ -308,7 +308,9 @@ namespace RaptorService
             catch (Exception ioexp)
             {
                 _logger.Error("UnzipFile failed: " + ioexp.Message);
+                return false;
             }
+            return true;
         }
 
         private string GetZipContents(String file)
@@ -450,7 +452,7 @@ namespace RaptorService
 
         public void Dispose()
         {
-            if (this.reset_reader != null)
+            if (this.reset_reader != null && this.reset_reader.IsCompleted)
             {
                 this.reset_reader.Dispose();
             }

@@ -54,6 +54,7 @@ namespace RaptorService
             {
                 outXml = "";
                 status = -1;
+                return;
             }
 
             try

@@ -188,6 +188,11 @@ namespace RaptorService
             {
                 _logger.Error($"Exception running Core Scanner driver: {e.Message}");
             }
+            finally
+            {
+                installerProcess.Dispose();
+                installComplete.Dispose();
+            }
             _logger.Debug("CoreScanner driver Install finished");
             _raptorService?.SendMessage(PipeCommands.InstallComplete, RaptorCommon.LaunchPackage.PackageTypes.DriverInstall.ToString());
         }
@@ -298,10 +303,13 @@ namespace RaptorService
             // device return success without opening it.
             if (Connected)
                 return ScannerDefines.ScannerReturnCodes.STATUS_OK;
-            // The device is marked connected whatever status the open command returns.
+            // The device is marked connected only when the open command succeeds.
             ExecCmd(commandID, ref inXML, out outXML, out status, false);
-            ScanDevice = s;
-            Connected = true;
+            if (status == ScannerDefines.ScannerReturnCodes.STATUS_OK)
+            {
+                ScanDevice = s;
+                Connected = true;
+            }
             return status;
         }
 
@@ -604,11 +612,9 @@ namespace RaptorService
                 return;
             }
             // Each byte takes 5 characters, "0X" plus two hex digits and a space, so 3 bytes
-            // produce "0XAB 0XCD 0XEF " (15 characters). A file of 0 or 1 bytes leaves the array
-            // all '\0'.
+            // produce "0XAB 0XCD 0XEF " (15 characters). An empty file gives an empty value.
             hexOutput = new char[fileContent.Length * 5];
-            hexOutput[0] = '\0';
-            if ( fileContent.Length > 1)
+            if ( fileContent.Length > 0)
             {
                 for (int i = 0; i < fileContent.Length; ++i)
                 {
@@ -1237,9 +1243,7 @@ namespace RaptorService
                 {
                     ScannerDefines.ZebraCommands cmd = (ScannerDefines.ZebraCommands)Enum.Parse(
                         typeof(ScannerDefines.ZebraCommands), fields[0].ToUpper());
-                    // The field is validated as a number but passed on as a serial, so it has to
-                    // be a numeric device serial.
-                    if (!BasicCommand(fields[1], cmd))
+                    if (!BasicCommand(reader_sn, cmd))
                         retStr = "Error.";
                 }
             }
@@ -1303,9 +1307,8 @@ namespace RaptorService
             }
 
             List<ISO15434formatEnvelope.ISO15434Envelope> imageEvents = ISO15434formatEnvelope.GetEnvelopes(data, sDataFormat);
-            // Both Find calls can return null. The image envelope is used below without a check,
-            // so a doc-cap packet that holds no non-barcode envelope fails when image.data is
-            // read.
+            // Both Find calls can return null. A packet without a parsed image ends once its
+            // barcode is sent.
             ISO15434formatEnvelope.ISO15434Envelope image = imageEvents.Find(n => n.fileType != "BarCode");
             ISO15434formatEnvelope.ISO15434Envelope barcodeEvent = imageEvents.Find(n => n.fileType == "BarCode");
             // Sig-cap packets never carry a barcode envelope, so a synthetic one is built whose
@@ -1326,6 +1329,8 @@ namespace RaptorService
 
             _dataCache.AddEventToCache(barcodeData);
             _server.WebSocket.SendAll(barcodeData);
+            if (image == null || image.data == null)
+                return;
 
             WebsocketEventData imageData = new WebsocketEventData(scanner_sn, "ImageEvent");
             imageData.serialnumber= XML.GetSerialNumber(pscanData);
@@ -1347,12 +1352,13 @@ namespace RaptorService
                     break;
             }
             // Get image, convert to PNG, and cache.
-            MemoryStream ms = new MemoryStream();
-            ms.Write(image.data, 0, image.data.Length);
-            System.Drawing.Image imageIn = System.Drawing.Image.FromStream(ms);
-            ms = new MemoryStream();
-            imageIn.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            data = ms.ToArray();
+            using (MemoryStream source = new MemoryStream(image.data))
+            using (System.Drawing.Image imageIn = System.Drawing.Image.FromStream(source))
+            using (MemoryStream ms = new MemoryStream())
+            {
+                imageIn.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                data = ms.ToArray();
+            }
             UInt32 png_id = WebsocketEventData.GetID();
             _dataCache.AddImageToCache(png_id, data);
             imageData.url = string.Format("http://localhost:{2}/api/v1/image/{0}.{1}", png_id, "png", _configMgr.config.ServerPort);
@@ -1429,10 +1435,9 @@ namespace RaptorService
             scanner_sn = XML.GetSerialNumber(prmdData);
             int firmware_update_status = XML.GetStatus(prmdData);
             WebsocketEventData firmwareEvent = new WebsocketEventData(scanner_sn, "ScanRMDEvent");
-            // The looked-up status text is discarded, so failed statuses are still forwarded with
-            // the stage name only.
+            // A failed status is forwarded as its text in the event's message, beside the stage name.
             if (firmware_update_status != ScannerDefines.ScannerReturnCodes.STATUS_OK)
-                ScannerDefines.LookupStatusCode(firmware_update_status);
+                firmwareEvent.message = ScannerDefines.LookupStatusCode(firmware_update_status);
             switch (eventType)
             {
                 case 11:
@@ -1464,7 +1469,7 @@ namespace RaptorService
                     firmwareEvent.value = "Session End";
                     break;
                 case 16:
-                    firmwareEvent.value = "Status: ";
+                    firmwareEvent.value = "Status: " + ScannerDefines.LookupStatusCode(firmware_update_status);
                     break;
             }
             _logger.Debug(string.Format("ScanRMDEvent id: {0}, stage: {1}", scanner_id, firmwareEvent.value));
@@ -1578,12 +1583,13 @@ namespace RaptorService
                             // TIFF is cached raw under the event id and as PNG under a new id.
                             byte[] data = new byte[sfImageArray.LongLength];
                             sfImageArray.CopyTo(data, 0);
-                            MemoryStream ms = new MemoryStream();
-                            ms.Write(data, 0, data.Length);
-                            System.Drawing.Image imageIn = System.Drawing.Image.FromStream(ms);
-                            ms = new MemoryStream();
-                            imageIn.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                            sfImageArray = ms.ToArray();
+                            using (MemoryStream source = new MemoryStream(data))
+                            using (System.Drawing.Image imageIn = System.Drawing.Image.FromStream(source))
+                            using (MemoryStream ms = new MemoryStream())
+                            {
+                                imageIn.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                                sfImageArray = ms.ToArray();
+                            }
                             UInt32 png_id = WebsocketEventData.GetID();
                             _dataCache.AddImageToCache(png_id, sfImageArray);
                             imageData.url = string.Format("http://localhost:{2}/api/v1/image/{0}.{1}", png_id, "png", _configMgr.config.ServerPort);
@@ -1691,12 +1697,11 @@ namespace RaptorService
                 // the last character is the only suffix position checked.
                 int end_index = (suffix2 == 0) ? 1 : 2;
                 // An empty datalabel still yields one token, so buflen is at least 1 and
-                // buffer[buflen - 1] stays in range. buffer[buflen - 2] can still be out of range
-                // when only one token is present.
+                // buffer[buflen - 1] stays in range; suffix 1 is looked for only where it fits.
                 if (buffer[buflen - 1] == suffix2)
                 {
                     end_length--;
-                    if (buffer[buflen - end_index] == suffix1)
+                    if (buflen >= end_index && buffer[buflen - end_index] == suffix1)
                     {
                         end_length--;
                     }
@@ -1707,7 +1712,7 @@ namespace RaptorService
                 }
                 // Strip suffixes
                 if (end_length < barcodeEvent.barcodedata.datalabel.Split(' ').Length)
-                    barcodeEvent.barcodedata.datalabel = barcodeEvent.barcodedata.datalabel.Substring(0, (end_length * 5) - 1);
+                    barcodeEvent.barcodedata.datalabel = barcodeEvent.barcodedata.datalabel.Substring(0, Math.Max((end_length * 5) - 1, 0));
                 _logger.Debug(string.Format("Cradle detected.  Parsing ambles and setting start index to {0} and end_length to {1}", startIndex, end_length));
             }
             // startIndex and end_length trim the prefix and suffix characters only for the listed

@@ -19,8 +19,8 @@ namespace RaptorService
     public class ZebraDeviceList : CoreZebraController, IEnumerator, IEnumerable, IDisposable
     {
         /// <summary>
-        /// The lock is static, so every instance shares it. Only the plug-and-play handler takes it
-        /// around a topology rebuild.
+        /// The lock is static, so every instance shares it. The plug-and-play handler and a global
+        /// exit mode change take it around a topology rebuild.
         /// </summary>
         private static object TopologyLock = new Object();
         private List<Scanner> _devices;
@@ -85,7 +85,10 @@ namespace RaptorService
             if(reader_sn == "")
             {
                 this.GlobalExitMode = mode;
-                GetDeviceTopology();
+                lock (TopologyLock)
+                {
+                    GetDeviceTopology();
+                }
             }
             else
             {
