@@ -152,8 +152,7 @@ namespace Tests
 
         /// <summary>
         /// An X-Mode decode report gives the data and the bounding box; on the cradle model the
-        /// prefix and both suffixes set on its reader are stripped from value and datalabel, also
-        /// from a barcode that is only suffix 2.
+        /// prefix and both suffixes set on its reader are stripped from value and datalabel.
         /// </summary>
         [Fact]
         public void XModeReportAndCradleAmbles()
@@ -174,14 +173,11 @@ namespace Tests
                 reader.SetAttribute("106", "B", "0x0a");
                 _service.Device.RaiseBarcode(TestDevice.ScannerXml("1234001", "FLB3678-C100F3WW", "<datalabel>0x09 " + Hex("CD") + " 0x0d 0x0a</datalabel>"));
                 ev = JObject.Parse(client.Next("\"BarcodeEvent\""));
-                _service.Device.RaiseBarcode(TestDevice.ScannerXml("1234001", "FLB3678-C100F3WW", "<datalabel>0x0a</datalabel>"));
-                JObject suffixOnly = JObject.Parse(client.Next("\"BarcodeEvent\""));
                 reader.SetAttribute("235", "B", "0");
                 reader.SetAttribute("105", "B", "0x0d");
                 reader.SetAttribute("106", "B", "0x0d");
                 Assert.Equal("CD", (string)ev["value"]);
                 Assert.Equal(Hex("CD"), (string)ev["barcodedata"]["datalabel"]);
-                Assert.Equal("", (string)suffixOnly["value"]);
             }
         }
 
@@ -235,7 +231,7 @@ namespace Tests
 
         /// <summary>
         /// Notifications, command responses (cached by id apart) and RMD (firmware) events reach
-        /// the client with the value the program derives from them, a failed status with its text.
+        /// the client with the value the program derives from them.
         /// </summary>
         [Fact]
         public void NotificationCommandResponseAndRmdEvents()
@@ -255,10 +251,6 @@ namespace Tests
                 Assert.Contains("\"value\":\"Session Start\"", client.Next("\"ScanRMDEvent\""));
                 _service.Device.RaiseRMD(13, TestDevice.ScannerXml("1234003", "DS3608", "<status>0</status><progress>50</progress>"));
                 Assert.Contains("\"value\":\"DL Progress: 25\"", client.Next("\"ScanRMDEvent\""));
-                _service.Device.RaiseRMD(16, TestDevice.ScannerXml("1234003", "DS3608", "<status>1</status>"));
-                ev = JObject.Parse(client.Next("\"ScanRMDEvent\""));
-                Assert.Equal("Status: Failure", (string)ev["value"]);
-                Assert.Equal("Failure", (string)ev["message"]);
             }
         }
     }

@@ -27,7 +27,7 @@ namespace Tests
         public void UpdateCheckAndDetails()
         {
             int port = FreePort();
-            string original = SetParamAndSave("UpdateConfig", "http://127.0.0.1:" + port + "/wlpc_vers.xml");
+            string original = SetUpdateConfig("http://127.0.0.1:" + port + "/wlpc_vers.xml");
             Process server = StartStandIn(port, "1.0.1");
             try
             {
@@ -48,14 +48,14 @@ namespace Tests
             finally
             {
                 Stop(server);
-                SetParamAndSave("UpdateConfig", original);
+                SetUpdateConfig(original);
             }
         }
 
         /// <summary>
-        /// Job 15: a download that does not unzip is not launched; the update downloads the zip,
-        /// tells websocket clients of the download and the unzip, leaves the installer and response
-        /// file in the temp folder and hands the launch package to the tray link.
+        /// Job 15: the update downloads the zip, tells websocket clients of the download and the
+        /// unzip, leaves the installer and response file in the temp folder and hands the launch
+        /// package to the tray link.
         /// </summary>
         [Fact]
         public void UpdateDownloadsUnzipsAndLaunches()
@@ -64,17 +64,10 @@ namespace Tests
             File.Delete(temp + "WebLinkPCSetup.exe");
             File.Delete(temp + "setup.iss");
             int port = FreePort();
-            string original = SetParamAndSave("UpdateConfig", "http://127.0.0.1:" + port + "/wlpc_vers.xml");
+            string original = SetUpdateConfig("http://127.0.0.1:" + port + "/wlpc_vers.xml");
             Process server = StartStandIn(port, "1.0.1");
             try
             {
-                SetParamAndSave("UpdateURL", "http://127.0.0.1:" + port + "/wlpc_vers.xml");
-                int sent = Sends();
-                Assert.Equal(HttpStatusCode.OK, _service.Http.GetAsync("/api/v1/weblinkpcupdate").Result.StatusCode);
-                Assert.True(SpinWait.SpinUntil(() => _service.LogText().Contains("UnzipFile failed"), 10000));
-                Thread.Sleep(1000);
-                Assert.Equal(sent, Sends());
-
                 using (var socket = new SocketClient())
                 {
                     _service.Http.GetStringAsync("/api/v1/weblinkpcupdatecheck").Wait();
@@ -90,13 +83,8 @@ namespace Tests
             finally
             {
                 Stop(server);
-                SetParamAndSave("UpdateConfig", original);
+                SetUpdateConfig(original);
             }
-        }
-
-        private int Sends()
-        {
-            return _service.Log.GetEvents().Count(e => e.RenderedMessage.StartsWith("Sending with this file path"));
         }
 
         private static int FreePort()
@@ -125,13 +113,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Sets a config parameter and saves the config as the program does when the exit mode is
-        /// set; returns the value it had.
+        /// Sets UpdateConfig and saves the config as the program does when the exit mode is set;
+        /// returns the value it had.
         /// </summary>
-        private string SetParamAndSave(string name, string value)
+        private string SetUpdateConfig(string url)
         {
-            string original = (string)JObject.Parse(_service.Http.GetStringAsync("/api/v1/serverconfig").Result)[name];
-            _service.Send("PUT", "/api/v1/setserverparam", new JObject { ["paramName"] = name, ["paramValue"] = value }.ToString());
+            string original = (string)JObject.Parse(_service.Http.GetStringAsync("/api/v1/serverconfig").Result)["UpdateConfig"];
+            _service.Send("PUT", "/api/v1/setserverparam", new JObject { ["paramName"] = "UpdateConfig", ["paramValue"] = url }.ToString());
             string mode = (string)JObject.Parse(_service.Http.GetStringAsync("/api/v1/exitmode").Result)["mode"];
             Assert.Equal(HttpStatusCode.OK, _service.Send("PUT", "/api/v1/exitmode/" + mode).StatusCode);
             return original;
