@@ -189,7 +189,7 @@ namespace Tests
                 WaitFor(() => !_service.Server.FindScannerBySerialNumber("1234001").device_state.run_view_active);
             }
             WaitFor(() => Type("1234003") == "USBOPOS");
-            Assert.Equal("SNAPI", Type("1234004"));
+            WaitFor(() => Type("1234004") == "SNAPI");
             Assert.Contains("Store Attributes 201 to 0 for scanner: 2", _service.LogText());
 
             _service.Send("PUT", "/api/v1/exitmode/1234003/SNAPI");
