@@ -53,7 +53,7 @@ namespace RaptorService
                 dev.device_state.firmware_reset_count++;
                 if (!dev.IsCradle() || dev.device_state.firmware_reset_count > dev.scanners.Count)
                 {
-                    _logger.Debug($"Removing entry {id} in _fwUpdateDevices at index {i}"); ;
+                    _logger.Debug($"Removing entry {id} in _fwUpdateDevices at index {i}");
                     fwUpdateDevices.RemoveAt(i);
                 }
             }
@@ -118,10 +118,10 @@ namespace RaptorService
                         {
                             //or if it is a 3678 and someone called this function with a 3678 SN then we are updating
                             //using the main firmware
-                            Scanner studioDev;
-                            if (part.product_model == ScannerModels.DS3678 && _devices.ScannerExists(_devices.GetBaseStationSN(sn), out studioDev))
+                            Scanner baseStation;
+                            if (part.product_model == ScannerModels.DS3678 && _devices.ScannerExists(_devices.GetBaseStationSN(sn), out baseStation))
                             {
-                                part = new ScannerPartNumber(studioDev.firmware);
+                                part = new ScannerPartNumber(baseStation.firmware);
                                 file = package.GetFirmware(part.product_model);
                                 if (file != "")
                                 {
@@ -132,7 +132,7 @@ namespace RaptorService
                     }
 
                     // A reader that is not found keeps result 1 and is reported as failed.
-                    status.Add(new UpdateReadersStatus(sn, (ok && result == 0)));
+                    status.Add(new UpdateReadersStatus(sn, (ok && result == ScannerDefines.ScannerReturnCodes.STATUS_OK)));
                 }
             }
             else
@@ -219,15 +219,15 @@ namespace RaptorService
                 _logger.Debug($"Launching Firmware Update for scanner sn: {dev.serialnumber}");
 
                 var action = (int)ZebraCommandCode.DoFirmwareUpdate;
-                var scanid = GetScannerXML(dev.id);
+                var scanner_xml = GetScannerXML(dev.id);
 
                 Int32 statusCode;
                 string outXML;
-                ExecCmd(action, ref scanid, out outXML, out statusCode);
+                ExecCmd(action, ref scanner_xml, out outXML, out statusCode);
                 result = statusCode;
             }
 
-            return (result == 0);
+            return (result == ScannerDefines.ScannerReturnCodes.STATUS_OK);
         }
     }
     #endregion
@@ -305,19 +305,19 @@ namespace RaptorService
             string outXML;
             ExecCmd(action, ref scanner_xml, out outXML, out statusCode);
 
-            return (statusCode == 0);
+            return (statusCode == ScannerDefines.ScannerReturnCodes.STATUS_OK);
         }
 
         private bool LaunchFirmware()
         {
             var action = (int)ZebraCommandCode.DoFirmwareUpdate;
-            var scanid = GetScannerXML(scanner_id);
+            var scanner_xml = GetScannerXML(scanner_id);
 
             Int32 statusCode;
             string outXML;
-            ExecCmd(action, ref scanid, out outXML, out statusCode);
+            ExecCmd(action, ref scanner_xml, out outXML, out statusCode);
 
-            return (statusCode == 0);
+            return (statusCode == ScannerDefines.ScannerReturnCodes.STATUS_OK);
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace RaptorService
         {
             var isAvailable = false;
             FileVersionInfo fileVersionInfo = null;
-            var device = new string[] { DownloadConfigs.UpdateNotAvailable };
+            var result = new string[] { DownloadConfigs.UpdateNotAvailable };
             Version currentVersion, updatedVersion;
             XmlDocument currentXmlDoc;
             string responseString = string.Empty;
@@ -106,21 +106,21 @@ namespace RaptorService
                         _configMgr.config.UpdateURL = updateURL;
                         _configMgr.SaveConfig();
 
-                        device = new string[] { currentVersion.ToString(), updatedVersion.ToString() };
+                        result = new string[] { currentVersion.ToString(), updatedVersion.ToString() };
                     }
                 }
                 else
                 {
                     responseString = "current";
-                    device = new string[] { DownloadConfigs.UpdateNotAvailable, responseString, currentVersion.ToString() };
+                    result = new string[] { DownloadConfigs.UpdateNotAvailable, responseString, currentVersion.ToString() };
                 }
             }
             else
             {
-                device = new string[] { DownloadConfigs.UpdateNotAvailable, responseString };
+                result = new string[] { DownloadConfigs.UpdateNotAvailable, responseString };
             }
 
-            return device;
+            return result;
         }
 
         public string[] GetUpdateWebLinkPCDetails()
@@ -377,11 +377,11 @@ namespace RaptorService
         private Object _resetLock;
         private bool _resetFlag;
 
-        public ReaderSentinel(IDeviceController c, ConfigInfo i, IWebSocketSender w)
+        public ReaderSentinel(IDeviceController controller, ConfigInfo info, IWebSocketSender websocket_sender)
         {
-            this.controller = c;
-            this.websocket_sender = w;
-            this.info = i;
+            this.controller = controller;
+            this.websocket_sender = websocket_sender;
+            this.info = info;
             _resetFlag = false;
             _resetLock = new Object();
         }
@@ -517,7 +517,7 @@ namespace RaptorService
   
         private void Test(CancellationToken token)
         {
-            bool disconnected = true;
+            bool trigger_sent = true;
             bool barcode_event_received = true;
             bool image_event_received = true;
             int  retry_count = 0;
@@ -532,7 +532,7 @@ namespace RaptorService
                 {
                     case TestStates.TriggerCapture:
                         trigger_count++;
-                        disconnected = this._server.BasicCommand(_reader_sn, ScannerDefines.ZebraCommands.PULL_TRIGGER);
+                        trigger_sent = this._server.BasicCommand(_reader_sn, ScannerDefines.ZebraCommands.PULL_TRIGGER);
                         test_state = TestStates.WaitForBarcodeEvent;
                         break;
 
@@ -563,7 +563,7 @@ namespace RaptorService
                     token.ThrowIfCancellationRequested();
                 }
 
-                if (disconnected == false && barcode_event_received == false && image_event_received == false)
+                if (trigger_sent == false && barcode_event_received == false && image_event_received == false)
                 {
                     retry_count++;
                 }

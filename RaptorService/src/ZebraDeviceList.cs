@@ -547,7 +547,7 @@ namespace RaptorService
             string outXml;
             int status;
             this.ExecCmd(5006, ref inXml, out outXml, out status);
-            if(status != 0)
+            if(status != ScannerDefines.ScannerReturnCodes.STATUS_OK)
             {
                 _logger.Error("Failed to get Device Topology: " + ScannerDefines.LookupStatusCode(status));
                 return;
@@ -559,8 +559,8 @@ namespace RaptorService
             {
                 if (scanner.IsCradle() && scanner.scanners.Count > 0)
                 {
-                    int num = fwUpdateManager.RemoveScanner(scanner.guid);
-                    _logger.Debug(num.ToString() + " scanner entries found and removed from _fwUpdateDevices.");
+                    int removed = fwUpdateManager.RemoveScanner(scanner.guid);
+                    _logger.Debug(removed.ToString() + " scanner entries found and removed from _fwUpdateDevices.");
                 }
             }
 
@@ -774,12 +774,12 @@ namespace RaptorService
             {
                 foreach (var node in pnp_nodes)
                 {
-                    var textNode = ((XmlNode)node).InnerText;
+                    var scanner_id = ((XmlNode)node).InnerText;
                     switch (eventType)
                     {
                         //Added
                         case 0:
-                            fwUpdateManager.ResetFWUpdateFlag(textNode);
+                            fwUpdateManager.ResetFWUpdateFlag(scanner_id);
                             break;
                         //Removed
                         case 1:                            
@@ -801,8 +801,8 @@ namespace RaptorService
             {
                 XmlDocument rmd_xml = new XmlDocument();
                 rmd_xml.LoadXml(prmdData);
-                var pnp_nodes = rmd_xml.GetElementsByTagName("scannerID");
-                foreach (var node in pnp_nodes)
+                var rmd_nodes = rmd_xml.GetElementsByTagName("scannerID");
+                foreach (var node in rmd_nodes)
                 {
                     var xml_node_scanner_id = ((XmlNode)node).InnerText;
                     uint deviceId;
