@@ -294,7 +294,7 @@ namespace RaptorService
         {
             string outXML = "";
             int status;
-            int commandID = 1500;
+            int commandID = (int)ScannerDefines.ZebraCommands.RSM_ATTR_DEVICE_CLAIM;
             int nEvents = 0;
             string xmlEvents = GetRegUnregIDs(out nEvents); // Legacy support
             // Use XML to open single id                    
@@ -322,7 +322,7 @@ namespace RaptorService
             string inXML = GetScannerXML(s.id);
 
             // Close device
-            int commandID = 1501;
+            int commandID = (int)ScannerDefines.ZebraCommands.RSM_ATTR_DEVICE_RELEASE;
             if (!Connected)
                 return ScannerDefines.ScannerReturnCodes.STATUS_OK;
             ExecCmd(commandID, ref inXML, out outXML, out status, false);
@@ -467,7 +467,7 @@ namespace RaptorService
                     int scanner_attr = 6001;
                     // MSCAN first puts both the reader and its base into multiscan host mode
                     // through attribute 6001. It then falls through to the basic command below.
-                    int scanner_attr_value = Int32.Parse("1"); // mscan
+                    int scanner_attr_value = 1; // mscan
                     Scanner scanner = null;
                     if (_devices.ScannerExists(scanner_id, out scanner))
                     {
@@ -514,20 +514,20 @@ namespace RaptorService
             ZebraAttribute attribute = _server.zebraAttributes[attr_index];
             if (input[1] == "?") //return description of attribute
                 return attribute.ToString();
-            // Check for valid value index into enumeration
-            UInt32 reader_sn;
-            if (UInt32.TryParse(input[1], out reader_sn))
+            // The second field is the scanner id
+            UInt32 scanner_id;
+            if (UInt32.TryParse(input[1], out scanner_id))
             {
                 if (input.Length == 3)
                 {
                     // Writes to the shared attribute table, so the value stays on the entry after
                     // the call.
                     attribute.Source = input[2];
-                    return SetAttribute(new ZebraAttribute[] { attribute }, reader_sn);
+                    return SetAttribute(new ZebraAttribute[] { attribute }, scanner_id);
                 }
                 else
                 {
-                    return QueryAttribute(attribute, reader_sn);
+                    return QueryAttribute(attribute, scanner_id);
                 }
             }
             return "Error.";
@@ -906,7 +906,7 @@ namespace RaptorService
             // Attributes of type "X" are pulled out when persisting, because they can only be set,
             // not stored. They are sent in a separate non-persistent call, and the array below is
             // sized for the rest.
-            List<ZebraAttributeValuePair> stored_attributes = input.FindAll((ZebraAttributeValuePair e) =>
+            List<ZebraAttributeValuePair> set_only_attributes = input.FindAll((ZebraAttributeValuePair e) =>
             {
                 if (!persist)
                     return false;
@@ -917,7 +917,7 @@ namespace RaptorService
             });
             // The array size is the input count minus the X-type count. Entries whose ID is
             // unknown are skipped, and the array is cut to the entries filled.
-            ZebraAttribute[] attsToModify = new ZebraAttribute[input.Count - stored_attributes.Count];
+            ZebraAttribute[] attsToModify = new ZebraAttribute[input.Count - set_only_attributes.Count];
 
             List<ZebraAttributeValuePair> transmit_id = new List<ZebraAttributeValuePair>();
 
@@ -940,9 +940,9 @@ namespace RaptorService
                 }
             }
             Array.Resize(ref attsToModify, idx);
-            if (stored_attributes.Count > 0)
+            if (set_only_attributes.Count > 0)
             {
-                SetAttributes(reader_sn, stored_attributes, false);
+                SetAttributes(reader_sn, set_only_attributes, false);
             }
             if (transmit_id.Count > 0 && device.device_state.parent_scanner_id != 0)
             {
@@ -1219,7 +1219,7 @@ namespace RaptorService
 
 
         #region Firmware Update
-        //Takes in all Seriels over which you wish fives updateFirmware request.
+        // Takes the serial numbers of the readers to update and the firmware file.
         
         public List<UpdateReadersStatus> UpdateFirmware(string[] readers, string filename)
         {
@@ -1231,19 +1231,19 @@ namespace RaptorService
         {
             return _firmware_updater.AbortUpdateFirmware(reader_sn);
         }
-        #endregion OLD Firmware
+        #endregion Firmware Update
 
         public string HandleMessageReceived(string[] fields, int port)
         {
             string retStr = "";
             if (IsBasicScannerCommand(fields[0]) && fields.Length == 2)
             {
-                UInt32 reader_sn;
-                if (UInt32.TryParse(fields[1], out reader_sn))
+                UInt32 scanner_id;
+                if (UInt32.TryParse(fields[1], out scanner_id))
                 {
                     ScannerDefines.ZebraCommands cmd = (ScannerDefines.ZebraCommands)Enum.Parse(
                         typeof(ScannerDefines.ZebraCommands), fields[0].ToUpper());
-                    if (!BasicCommand(reader_sn, cmd))
+                    if (!BasicCommand(scanner_id, cmd))
                         retStr = "Error.";
                 }
             }
@@ -1293,11 +1293,11 @@ namespace RaptorService
             string capType = "";
             switch (sDataFormat)
             {
-                case (short)ISO15434Defs.DocCap_ID: // 181, "Document Capture");
+                case ISO15434Defs.DocCap_ID: // 181, Document Capture
                     _logger.Info("OnBinaryDataEvent, DocCapture event");
                     capType = "Document Capture";
                     break;
-                case (short)ISO15434Defs.SigCap_ID: //, "Signature Capture");
+                case ISO15434Defs.SigCap_ID: // 105, Signature Capture
                     _logger.Info("OnBinaryDataEvent, SigCapture event");
                     capType = "Signature Capture";
                     break;
@@ -1532,7 +1532,7 @@ namespace RaptorService
                     break;
             }
             /// IMAGING / HID DETECT PATCH
-            if (_configMgr.config.ForceSNAPIOnConnect && _server.WebSocket.IsConnected && eventType == 0 && _server.WebSocket.IsConnected)
+            if (_configMgr.config.ForceSNAPIOnConnect && _server.WebSocket.IsConnected && eventType == 0)
             {
                 // Trigger change after connect
                 _logger.Debug("PNPEvent mode of connecting reader: " + scanner_model);
@@ -1668,7 +1668,7 @@ namespace RaptorService
                 if (j >= buflen)
                     break;
                 else
-                    buffer[j++] = Convert.ToChar((byte)Convert.ToByte(num, 16));
+                    buffer[j++] = Convert.ToChar(Convert.ToByte(num, 16));
             }
             _logger.Debug("Barcode Data pre-parse: " + new string(buffer));
             barcodeEvent.barcodedata.decoder = DataFormatEnum.Default;
