@@ -64,7 +64,7 @@ namespace RaptorService
             pipelines.OnError += (ctx, ex) =>
             {
                 _logger.Error("Exception handling request: " + ctx.Request.Url + ".  Exception message: " + ex.Message);
-                return Response.AsText(ex.Message).WithStatusCode((HttpStatusCode)500);
+                return Response.AsText(ex.Message).WithStatusCode(HttpStatusCode.InternalServerError);
             };
         }
 
@@ -107,7 +107,7 @@ namespace RaptorService
                     Path = Request.Path,
                 };
 
-                return (Response)Response.AsJson(request, 200);
+                return Response.AsJson(request, HttpStatusCode.OK);
             };
 
             // Scanner / Mode topology
@@ -268,7 +268,7 @@ namespace RaptorService
                 string json = JsonConvert.SerializeObject(readers);
                 return Response.AsText(json);
             }
-            return Response.AsText("[]").WithStatusCode((HttpStatusCode)400);
+            return Response.AsText("[]").WithStatusCode(HttpStatusCode.BadRequest);
         }
 
         // GET /api/v1/serverconfig
@@ -282,7 +282,7 @@ namespace RaptorService
         {
             var param = this.Bind<ServerParam>();
 
-            (GetController()).SetServerParam(param);
+            GetController().SetServerParam(param);
 
             return HttpStatusCode.OK;
         }
@@ -310,7 +310,7 @@ namespace RaptorService
             {
                 return Response.AsText(JsonConvert.SerializeObject(reader));
             }
-            return Response.AsText("[]").WithStatusCode((HttpStatusCode)400);
+            return Response.AsText("[]").WithStatusCode(HttpStatusCode.BadRequest);
         }
 
 
@@ -415,7 +415,7 @@ namespace RaptorService
 
                 return Negotiate.
                     WithModel("Missing required parameter. Mode not specified").
-                    WithStatusCode((HttpStatusCode)400);
+                    WithStatusCode(HttpStatusCode.BadRequest);
             }
 
             if (request.reader_sn == null &&
@@ -427,7 +427,7 @@ namespace RaptorService
 
                 return Negotiate.
                     WithModel("Missing required parameter. No scanner identification.").
-                    WithStatusCode((HttpStatusCode)400);
+                    WithStatusCode(HttpStatusCode.BadRequest);
             }
 
             ScannerDefines.ScannerModes mode;
@@ -437,7 +437,7 @@ namespace RaptorService
 
                 return Negotiate.
                     WithModel("Unrecognized mode requested: " + request.mode).
-                    WithStatusCode((HttpStatusCode)400);
+                    WithStatusCode(HttpStatusCode.BadRequest);
             }
 
             // Attempt to set mode
@@ -465,7 +465,7 @@ namespace RaptorService
 
             return Negotiate.
                 WithModel("Failed to set mode.  Status: " + ScannerDefines.LookupStatusCode(status)).
-                WithStatusCode((HttpStatusCode)400);
+                WithStatusCode(HttpStatusCode.BadRequest);
         }
 
         // PUT /api/v1/exitmode/{mode}
@@ -495,7 +495,7 @@ namespace RaptorService
 
                 return Negotiate.
                     WithModel("Unrecognized mode requested: " + request.mode).
-                    WithStatusCode((HttpStatusCode)400);
+                    WithStatusCode(HttpStatusCode.BadRequest);
             }
 
             // Figure out which scanner to set exit mode for
@@ -570,7 +570,7 @@ namespace RaptorService
             else
                 return Negotiate.
                         WithModel(result).
-                        WithStatusCode((HttpStatusCode)400);
+                        WithStatusCode(HttpStatusCode.BadRequest);
         }
 
         object V1GetAttribute(dynamic parm)
@@ -597,7 +597,7 @@ namespace RaptorService
 
         object V1SetAmbles(dynamic parm)
         {
-            var request = this.Bind<AmbleRequest2>();
+            var request = this.Bind<SetAmblesRequest>();
 
             string status;
 
@@ -608,7 +608,7 @@ namespace RaptorService
                 _logger.Warn(status);
                 return Negotiate.
                     WithModel(status).
-                    WithStatusCode((HttpStatusCode)400);
+                    WithStatusCode(HttpStatusCode.BadRequest);
             }
 
             // Attempt to set amble
@@ -921,7 +921,7 @@ namespace RaptorService
             }
 
             // Barcode image tag must be 12 characters
-            if (image_tag.Length != 12)
+            if (image_tag.Length != RaptorServer.RANDOM_TAG_LENGTH)
             {
                 return Response.AsText(image_tag).WithStatusCode(HttpStatusCode.InternalServerError);
             }
@@ -936,9 +936,8 @@ namespace RaptorService
             if (imageobj != null)
             {
                 MemoryStream stream = new MemoryStream();
-                string rawformat = imageobj.RawFormat.ToString();
                 var format = ImageFormat.Jpeg;
-                var content = "image/" + "jpeg";
+                var content = "image/jpeg";
                 imageobj.Save(stream, format);
                 stream.Position = 0;
 
@@ -1000,17 +999,17 @@ namespace RaptorService
                 try
                 {
                     Guid file_id = Guid.NewGuid();
-                    string extension = file_id.ToString() + Path.GetFileName(upload_file.Name);
+                    string stored_name = file_id.ToString() + Path.GetFileName(upload_file.Name);
 
                     // save file to design file directory
                     var path = Path.Combine(
                         config.GetUploadDirectory(),
-                        extension);
+                        stored_name);
                     using (var fileStream = File.Create(path))
                     {
                         upload_file.Value.CopyTo(fileStream);
                     }
-                    return extension;
+                    return stored_name;
                 }
                 catch (Exception ex)
                 {
@@ -1046,7 +1045,7 @@ namespace RaptorService
             {
                 foreach (Tuple<string, decimal> fmt in headers.Accept)
                 {
-                    passed = fmt.Item1.Contains("application/vnd.evsalix.raptor-v1+");
+                    passed = fmt.Item1.Contains(MediaTypes.Version1);
                 }
             }
             return (passed);

@@ -79,12 +79,12 @@ namespace RaptorService
 			_dataCache = new DataCache();
 
             // Load up the attributes and keycodes.
-            string prog_file = "settings-config.json";
-            string prog_file2 = "keycodes.json";
+            string attributes_file = "settings-config.json";
+            string keycodes_file = "keycodes.json";
             // If a file is missing or unreadable, the list stays null, because LoadJsonFile only
             // assigns on a successful, non-null parse.
-            LoadJsonFile(prog_file, ref _attributes);
-            LoadJsonFile(prog_file2, ref _keycodes);
+            LoadJsonFile(attributes_file, ref _attributes);
+            LoadJsonFile(keycodes_file, ref _keycodes);
 
 			//CoreScanner interface
 			_zebraController = new ZebraController(this, _dataCache, raptorService);
@@ -199,7 +199,6 @@ namespace RaptorService
 			}
 			LaunchPackage package = new LaunchPackage(pkg);
 
-			AutoResetEvent out_event = new AutoResetEvent(false);
 			Process p = new Process();
 			p.StartInfo.FileName = Path.Combine(package.ProgramDirectory, package.ProgramName);
 			p.StartInfo.Arguments = package.Arguments;
@@ -221,7 +220,6 @@ namespace RaptorService
 			finally
 			{
 				p.Dispose();
-				out_event.Dispose();
 			}
 			_logger.Info("Install finished");
 		}
@@ -272,8 +270,7 @@ namespace RaptorService
                 if (propType == testType)
                 {
                     int tmp;
-                    bool tmpResult = Int32.TryParse(sp.paramValue, out tmp);
-                    if (tmpResult)
+                    if (Int32.TryParse(sp.paramValue, out tmp))
                     {
                         prop.SetValue(_configMgr.config, tmp, null);
                     }
@@ -311,14 +308,14 @@ namespace RaptorService
 			TimeSpan cutOff = new TimeSpan(0, 0, 15);
 			DateTime cutoffTime = DateTime.Now - cutOff;
 			bool ok = false;
-			using (var x = new EventLog("Application"))
+			using (var eventLog = new EventLog("Application"))
 			{
-				var found = x.Entries.Cast<EventLogEntry>()
-					.Where(x1 => x1.TimeGenerated > cutoffTime
-						&& x1.Source == "MsiInstaller"
-						&& x1.Message.Contains("WebLink PC"))
-					.Select(x2 => new { x2.TimeGenerated, x2.Message })
-					.OrderByDescending(x3 => x3.TimeGenerated)
+				var found = eventLog.Entries.Cast<EventLogEntry>()
+					.Where(entry => entry.TimeGenerated > cutoffTime
+						&& entry.Source == "MsiInstaller"
+						&& entry.Message.Contains("WebLink PC"))
+					.Select(entry => new { entry.TimeGenerated, entry.Message })
+					.OrderByDescending(entry => entry.TimeGenerated)
 					.ToList();
 				if (found.Count > 0)
 				{
@@ -465,7 +462,7 @@ namespace RaptorService
         {
             UpdateAbortResponse ret = new UpdateAbortResponse() { message = _zebraController.AbortUpdateFirmware(reader_sn) };
             // Success means the controller's message equals the text for status code 0.
-            ret.status = ret.message == ScannerDefines.LookupStatusCode(0);
+            ret.status = ret.message == ScannerDefines.LookupStatusCode(ScannerDefines.ScannerReturnCodes.STATUS_OK);
             return ret;
         }
 
@@ -958,7 +955,7 @@ namespace RaptorService
 		public AmbleTypes amble { get; set; }
 		public int keyid { get; set; }
 	}
-    public class AmbleRequest2
+    public class SetAmblesRequest
     {
         public string reader_sn { get; set; }
         public int DataFormat { get; set; }

@@ -61,7 +61,6 @@ public interface IResponseFormatter
     Response AsText(string contents, string contentType = "text/plain");
     /// <summary>JSON through Newtonsoft, with Json.JsonSettings.PrimitiveConverters applied.</summary>
     Response AsJson<TModel>(TModel model, HttpStatusCode statusCode = HttpStatusCode.OK);
-    Response AsJson<TModel>(TModel model, int statusCode);
     Response FromStream(Stream stream, string contentType);
 }
 
@@ -69,7 +68,6 @@ public class DefaultResponseFormatter : IResponseFormatter
 {
     public Response AsText(string contents, string contentType = "text/plain") => Response.Text(contents, contentType);
     public Response AsJson<TModel>(TModel model, HttpStatusCode statusCode = HttpStatusCode.OK) => Response.Json(model, statusCode);
-    public Response AsJson<TModel>(TModel model, int statusCode) => Response.Json(model, (HttpStatusCode)statusCode);
     public Response FromStream(Stream stream, string contentType) =>
         new Response { ContentType = contentType, Contents = s => { using (stream) stream.CopyTo(s); } };
 }
