@@ -129,7 +129,6 @@ namespace RaptorCommon
         /// <returns></returns>
         public bool LoadConfig()
         {
-            string comm_app_data_path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             if (config == null)
             {
                 config = new ConfigInfo();
@@ -157,8 +156,7 @@ namespace RaptorCommon
                         {
                             // A wrong root type gives null through "as", which leaves config null
                             // yet returns true.
-                            var temp_config = serializer.Deserialize(reader);
-                            config = temp_config as ConfigInfo;
+                            config = serializer.Deserialize(reader) as ConfigInfo;
                             reader.Close();
                         }
                     }

@@ -25,9 +25,9 @@ namespace RaptorCommon
         public static bool IsProcessRunning(string process_name)
         {
             bool is_running = false;
-            Process[] pname = Process.GetProcessesByName(process_name);
+            Process[] processes = Process.GetProcessesByName(process_name);
 
-            if (pname.Length != 0)
+            if (processes.Length != 0)
                 is_running = true;
 
             return is_running;

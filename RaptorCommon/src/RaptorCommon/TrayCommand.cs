@@ -20,7 +20,7 @@ namespace RaptorCommon
             msg.command = pcmd;
             msg.message = message;
 
-            string data = JsonConvert.SerializeObject(msg); ;
+            string data = JsonConvert.SerializeObject(msg);
 
             var request = new RestRequest(Method.PUT);
             request.AddParameter("text/json", data, ParameterType.RequestBody);
@@ -38,8 +38,7 @@ namespace RaptorCommon
             IRestResponse response = locclient.Execute(request);
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                PipeCommand returned_data = JsonConvert.DeserializeObject<PipeCommand>(response.Content);
-                return returned_data;
+                return JsonConvert.DeserializeObject<PipeCommand>(response.Content);
             }
             else
             {

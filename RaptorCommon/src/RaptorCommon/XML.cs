@@ -40,12 +40,12 @@ namespace RaptorCommon
 
         public static string GetModelNumber(string in_xml)
         {
-            return GetInnerXml(in_xml, "modelnumber").ToString().Trim();            
+            return GetInnerXml(in_xml, "modelnumber").Trim();
         }
 
         public static string GetSerialNumber(string in_xml)
         {
-            return GetInnerXml(in_xml, "serialnumber").ToString().Trim();
+            return GetInnerXml(in_xml, "serialnumber").Trim();
         }
 
         public static int GetStatus(string in_xml)

@@ -103,9 +103,9 @@ namespace RaptorPipes
                     // decode, or whose handler fails, is dropped and reading goes on.
                     try
                     {
-                        using( var outputMemoryStream = new MemoryStream( buffer, 0, readBytes ))
+                        using( var inputMemoryStream = new MemoryStream( buffer, 0, readBytes ))
                         {
-                            ReadDataEvent.Invoke( this, new PipeEventArgs((PipeCommand)dataContractJsonSerializer.ReadObject( outputMemoryStream ))) ; 
+                            ReadDataEvent.Invoke( this, new PipeEventArgs((PipeCommand)dataContractJsonSerializer.ReadObject( inputMemoryStream ))) ; 
                         }
                     }
                     catch( Exception )

@@ -82,7 +82,7 @@ namespace RaptorPipes
             {
                 if (disposing)
                 {
-                    if ((m_Pipe != null))
+                    if (m_Pipe != null)
                     {
                         // Close the Pipe
                         try

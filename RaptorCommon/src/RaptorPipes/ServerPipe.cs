@@ -116,7 +116,7 @@ namespace RaptorPipes
             {
                 if (disposing)
                 {
-                    if ((m_Pipe != null))
+                    if (m_Pipe != null)
                     {
                         try
                         {
