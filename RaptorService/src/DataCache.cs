@@ -101,9 +101,9 @@ namespace RaptorService
         /// </summary>
         public bool CheckModeSwitchFromCache(String scanner_id )
         {
-            log.Info(String.Format("Checking Mode Switch in Cache. id: {0}, cache size {1}", scanner_id.ToString(), _datacache.GetCount()));
+            log.Info(String.Format("Checking Mode Switch in Cache. id: {0}, cache size {1}", scanner_id, _datacache.GetCount()));
             // Remove takes the entry in one call, so of two concurrent callers only one sees true.
-            if (_datacache.Remove("ModeSwitch" + scanner_id.ToString()) != null)
+            if (_datacache.Remove("ModeSwitch" + scanner_id) != null)
             {
                 return true;
             }

@@ -33,7 +33,7 @@ namespace RaptorService
             RaptorServer.LoadJsonFile("settings-config.json", ref attributes);
             // The attribute list must contain attribute 206, which is the name read by
             // GetDeviceName, or Find returns null and this throws.
-            attributes.Find(attr => attr.ID == 206.ToString()).Source = "HDS-Mock";
+            attributes.Find(attr => attr.ID == "206").Source = "HDS-Mock";
 
             // IDs are reset before any fake scanner is created, so each new MockDevice numbers its
             // scanners from the same start.
@@ -128,15 +128,15 @@ namespace RaptorService
             // The status text and the event code are inverse: a resetting scanner reports status 0
             // with event 1, which the handler treats as a disconnect. USBHIDKB devices send an
             // empty model and serial number.
-            int event_type = scanner.Resetting ? 0 : 1;
+            int pnp_status = scanner.Resetting ? 0 : 1;
             short pnp_event_type = (short)(scanner.Resetting ? 1 : 0);
-            if (scanner.type == "USBHIDKB")
+            if (scanner.type == ScannerDefines.TAG_SCANNER_HIDKB)
             {
-                pnp_xml = string.Format("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<outArgs>\r\n  <arg-xml>\r\n    <scanners>\r\n      <scanner type=\"{0}\">\r\n        <scannerID>{1}</scannerID>\r\n        <modelnumber>{2}</modelnumber>\r\n        <serialnumber>{3}</serialnumber>\r\n        <GUID>{4}</GUID>\r\n      </scanner>\r\n    </scanners>\r\n    <status>{5}</status>\r\n  </arg-xml>\r\n</outArgs>", scanner.type, scanner.id, "", "", scanner.guid, event_type);
+                pnp_xml = string.Format("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<outArgs>\r\n  <arg-xml>\r\n    <scanners>\r\n      <scanner type=\"{0}\">\r\n        <scannerID>{1}</scannerID>\r\n        <modelnumber>{2}</modelnumber>\r\n        <serialnumber>{3}</serialnumber>\r\n        <GUID>{4}</GUID>\r\n      </scanner>\r\n    </scanners>\r\n    <status>{5}</status>\r\n  </arg-xml>\r\n</outArgs>", scanner.type, scanner.id, "", "", scanner.guid, pnp_status);
             }
             else
             {
-                pnp_xml = string.Format("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<outArgs>\r\n  <arg-xml>\r\n    <scanners>\r\n      <scanner type=\"{0}\">\r\n        <scannerID>{1}</scannerID>\r\n        <modelnumber>{2}</modelnumber>\r\n        <serialnumber>{3}</serialnumber>\r\n        <GUID>{4}</GUID>\r\n      </scanner>\r\n    </scanners>\r\n    <status>{5}</status>\r\n  </arg-xml>\r\n</outArgs>", scanner.type, scanner.id, scanner.model, scanner.serialnumber,scanner.guid, event_type);
+                pnp_xml = string.Format("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<outArgs>\r\n  <arg-xml>\r\n    <scanners>\r\n      <scanner type=\"{0}\">\r\n        <scannerID>{1}</scannerID>\r\n        <modelnumber>{2}</modelnumber>\r\n        <serialnumber>{3}</serialnumber>\r\n        <GUID>{4}</GUID>\r\n      </scanner>\r\n    </scanners>\r\n    <status>{5}</status>\r\n  </arg-xml>\r\n</outArgs>", scanner.type, scanner.id, scanner.model, scanner.serialnumber,scanner.guid, pnp_status);
             }
             if (PNPEvent != null)
             {

@@ -65,7 +65,7 @@ namespace RaptorService
             // found even if the model's file does not list it; the DS3608 and DS3678 cases then
             // write the short model name into it. If settings-config.json lacks 206, those two
             // cases throw.
-            ZebraAttribute sat206 = attributes.Find(attr => attr.ID == 206.ToString());
+            ZebraAttribute name_attribute = attributes.Find(attr => attr.ID == "206");
 
             switch (model)
             {
@@ -74,12 +74,12 @@ namespace RaptorService
                     // appears as is in the discovery XML.
                     this.model = "HDS-3608-0001     ";
                     firmwarecode = "AADJC06";
-                    sat206.Source = "HDS-3608";
+                    name_attribute.Source = "HDS-3608";
                     break;
                 case ScannerModels.DS3678:
                     this.model = "HDS-3678-0001     ";
                     firmwarecode = "AADKC06";
-                    sat206.Source = "HDS-3678";
+                    name_attribute.Source = "HDS-3678";
                     break;
                 case ScannerModels.FLB3678:
                     this.model = "FLB3678-C100F3WW  ";

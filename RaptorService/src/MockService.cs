@@ -38,7 +38,7 @@ namespace RaptorService
             // Starting only flips the running flag. Nothing else is started.
             ServerRunning = true;
         }
-        public void StopRaptor(bool reset = false)
+        public void StopRaptor(bool restart = false)
         {
 
         }

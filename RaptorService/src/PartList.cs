@@ -47,7 +47,7 @@ namespace RaptorService
             if (!Directory.Exists(filepath))
             {
                 //if it doesn't, look in the firmware folder under the product file path
-                filepath = Path.Combine(global::RaptorCommon.ConfigManager.GetProductFilePath(), "firmware");
+                filepath = Path.Combine(ConfigManager.GetProductFilePath(), "firmware");
                 if (!Directory.Exists(filepath))
                 {
                     return;
@@ -68,7 +68,7 @@ namespace RaptorService
             {
                 // Each entry in an archive is registered against the archive's own path, not the
                 // entry name.
-                if (file.Contains(".zip"))
+                if (file.Contains(FirmwarePackage.PACK_EXT))
                 {
                     //Going to open the archive to get the contained file names (without the extension)
                     using (var archive = ZipFile.OpenRead(file))
@@ -82,7 +82,7 @@ namespace RaptorService
                         }
                     }
                 }
-                else if (file.Contains(".DAT") || file.Contains(".DAT".ToLower()))
+                else if (file.Contains(FirmwarePackage.FIRM_EXT) || file.Contains(FirmwarePackage.FIRM_EXT.ToLower()))
                 {
                     //The part number class takes the file name, not the path or
                     //extension as its single c'tor argument

@@ -41,12 +41,11 @@ namespace RaptorService
 
         public override string ToString()
         {
-            string output = "  decimalplaces: " + DecimalPlaces + "\r\n" +
+            return "  decimalplaces: " + DecimalPlaces + "\r\n" +
                             "delta: " + Delta + "\r\n" +
                             "  max: " + Max + "\r\n" +
                             "min: " + Min + "\r\n" +
                             "  offset: " + Offset;
-            return output;
         }
     }
 
@@ -185,7 +184,7 @@ namespace RaptorService
             }
             else
             {
-                output = output + "source: " + Source.ToString() + "\r\n";
+                output = output + "source: " + Source + "\r\n";
             }
 
             return output;

@@ -66,13 +66,13 @@ namespace RaptorService
         public void AddScanner(Scanner s)
         {
             // Check for no guid?
-            if (s.guid == null || s.guid == Guid.Empty)
+            if (s.guid == Guid.Empty)
             {
                 return;
             }
 
             // Only SNAPI scanners are kept; other types are ignored silently.
-            if (s.type != "SNAPI")
+            if (s.type != ScannerDefines.TAG_SCANNER_SNAPI)
             {
                 return;
             }

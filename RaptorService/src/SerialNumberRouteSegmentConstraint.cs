@@ -18,7 +18,6 @@ namespace RaptorService
         /// </summary>
         protected override bool TryMatch(string constraint, string segment, out string matchedValue)
         {
-            matchedValue = segment;
             if (segment.Length >= 7 && segment.Length < 24)
             {
                 matchedValue = segment;

@@ -33,7 +33,7 @@ namespace RaptorService
             this.serialnumber = serialnumber;
             this.source = src;
             this.timestamp = System.DateTime.Now;
-            this.event_ids.this_id = GetID(); ;
+            this.event_ids.this_id = GetID();
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace RaptorService
         {
             this.serialnumber = "1"; //Not needed by the web app just setting it to something
             this.timestamp = System.DateTime.Now;
-            this.event_ids.this_id = GetID(); ;
+            this.event_ids.this_id = GetID();
             this.source = src;
             this.value = val;
             this.message = msg; // value & message used for only for scan gun

@@ -52,7 +52,6 @@ namespace RaptorService
 
             if (_coreScanner == null)
             {
-                outXml = "";
                 status = -1;
                 return;
             }
@@ -80,16 +79,13 @@ namespace RaptorService
             for (int i = 1; i < attrs.Length; ++i)
                 attr_string += "," + attrs[i].ToString();
 
-            string xml = string.Format("<inArgs><scannerID>{0}</scannerID><cmdArgs><arg-xml><attrib_list>{1}</attrib_list></arg-xml></cmdArgs></inArgs>", id, attr_string);
-            return xml;
+            return string.Format("<inArgs><scannerID>{0}</scannerID><cmdArgs><arg-xml><attrib_list>{1}</attrib_list></arg-xml></cmdArgs></inArgs>", id, attr_string);
 
         }
 
         protected string GetScannerXML(uint id)
         {
-            string xml = string.Format("<inArgs><scannerID>{0}</scannerID></inArgs>", id.ToString());
-
-            return xml;
+            return string.Format("<inArgs><scannerID>{0}</scannerID></inArgs>", id);
         }
 
         public string QueryAttribute(int attr_id, uint scanner_id, bool nolog = false)
