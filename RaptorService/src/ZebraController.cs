@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Reflection;
 using Newtonsoft.Json;
-using Interop.CoreScanner;
+using CoreScanner;
 using System.Windows.Forms;
 using System.IO;
 using RaptorCommon;

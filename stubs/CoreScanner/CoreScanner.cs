@@ -74,12 +74,3 @@ namespace CoreScanner
         public void ExecCommandAsync(int opcode, ref string inXML, out int status) => status = StatusFailure;
     }
 }
-
-namespace Interop.CoreScanner
-{
-    /// <summary>
-    /// The interop assembly's own name as a namespace, which the project imports; the types
-    /// themselves are in namespace CoreScanner.
-    /// </summary>
-    public static class InteropAssembly { }
-}
