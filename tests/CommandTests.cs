@@ -30,7 +30,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 12: an uploaded firmware file named for the DS3608 goes to that reader (the device
+        /// An uploaded firmware file named for the DS3608 goes to that reader (the device
         /// refuses the opcode), an unknown serial is reported false, a package file that cannot
         /// be extracted is not sent; release and abort reach the device too.
         /// </summary>
@@ -98,7 +98,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 13: a listed command is sent to the reader; an unlisted or non-numeric one is refused.
+        /// A listed command is sent to the reader; an unlisted or non-numeric one is refused.
         /// </summary>
         [Fact]
         public void BasicCommandListedOnly()
@@ -119,7 +119,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 14: a programming barcode from a code or from attributes (a true value also for an
+        /// A programming barcode from a code or from attributes (a true value also for an
         /// attribute with no list of values) is served as a JPEG that decodes to the encoded
         /// string; an unknown tag is not found.
         /// </summary>
@@ -150,7 +150,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 17: the greeting, enablesnapi, attribute 206, a basic command by scanner id, z commands
+        /// The greeting, enablesnapi, attribute 206, a basic command by scanner id, z commands
         /// and runview over the websocket; when the last socket closes the readers go back to their
         /// exit mode (1234003 to USBOPOS, 1234004 stays in SNAPI, the cradle's mode switch first
         /// clears attribute 201 on its reader), and enablesnapi forces SNAPI again.
@@ -202,7 +202,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 18: the image test pulls the trigger, logs each capture once the barcode and image
+        /// The image test pulls the trigger, logs each capture once the barcode and image
         /// events arrive, and stops; the dev test point sends a launch package with no tray.
         /// </summary>
         [Fact]
@@ -227,7 +227,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 20: the shared library's tray command reaches the service, which has no tray to ask.
+        /// The shared library's tray command reaches the service, which has no tray to ask.
         /// </summary>
         [Fact]
         public void TrayCommandReachesService()

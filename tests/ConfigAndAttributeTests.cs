@@ -36,7 +36,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 4: string, bool and int parameters are set by name (an int that does not parse and
+        /// String, bool and int parameters are set by name (an int that does not parse and
         /// an unknown name change nothing), the status reports the controller and port, and a
         /// reset brings the defaults back; the fixture's values are put back afterwards.
         /// </summary>
@@ -74,7 +74,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 5: the attribute table read with numeric ids too, read (also without logging), set
+        /// The attribute table read with numeric ids too, read (also without logging), set
         /// one attribute, a batch with an id not in the table left out, values outside the range
         /// or enumeration refused, and the init list with its progress events.
         /// </summary>
@@ -125,7 +125,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 6: a mode switch by serial, guid and id resets the simulated scanner, PNP events
+        /// A mode switch by serial, guid and id resets the simulated scanner, PNP events
         /// follow on the websocket and the topology shows its new type; a missing or unknown mode
         /// gives 400 with its message; exit modes globally and per scanner.
         /// </summary>
@@ -201,7 +201,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 7: SetAmbles turns key ids of keycodes.json into the category and code values the
+        /// SetAmbles turns key ids of keycodes.json into the category and code values the
         /// scanner stores (an id not in the table gives 0x00); an unknown amble is refused.
         /// </summary>
         [Fact]

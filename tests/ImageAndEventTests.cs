@@ -56,7 +56,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 8: the rules file reaches the device as the "ADF Rules" attribute in hex text, also
+        /// The rules file reaches the device as the "ADF Rules" attribute in hex text, also
         /// when it holds one byte or none.
         /// </summary>
         [Fact]
@@ -72,7 +72,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 9: an uploaded file is stored under the identifier returned; no file gives 400.
+        /// An uploaded file is stored under the identifier returned; no file gives 400.
         /// </summary>
         [Fact]
         public void UploadReturnsIdentifierOrBadRequest()
@@ -86,7 +86,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 10: an image request waits for the scanner's image, which is then served by its id;
+        /// An image request waits for the scanner's image, which is then served by its id;
         /// the no-read frame request likewise; the image list holds the frames of attribute 5008;
         /// capture mode and the capture parameter reach the reader.
         /// </summary>
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 11: a scanned barcode reaches a websocket client as JSON with its decoded value and
+        /// A scanned barcode reaches a websocket client as JSON with its decoded value and
         /// is served again by its event id.
         /// </summary>
         [Fact]

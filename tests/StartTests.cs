@@ -14,7 +14,7 @@ namespace Tests
         public void Dispose() { _config.Dispose(); }
 
         /// <summary>
-        /// Job 1: the README's start under mono-service serves the API and the simulated scanners,
+        /// The README's start under mono-service serves the API and the simulated scanners,
         /// greets websocket clients, and on SIGTERM tells them it shuts down and exits.
         /// </summary>
         [Fact]

@@ -14,7 +14,7 @@ namespace Tests
         public TrayTests(ServiceFixture service) { _service = service; }
 
         /// <summary>
-        /// Job 16: with no tray app on the pipe, a launch package is logged as not sent, and
+        /// With no tray app on the pipe, a launch package is logged as not sent, and
         /// PUT /api/v1/traycommand answers 200; a tray's pipe that never connected disconnects.
         /// </summary>
         [Fact]

@@ -19,7 +19,7 @@ namespace Tests
         public UpdateTests(ServiceFixture service) { _service = service; }
 
         /// <summary>
-        /// Job 15: against the update server stand-in, a newer version is offered, its zip URL
+        /// Against the update server stand-in, a newer version is offered, its zip URL
         /// saved and its details given; the same version is current and has no update details; a
         /// server that is down gives its error.
         /// </summary>
@@ -53,7 +53,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 15: the update downloads the zip, tells websocket clients of the download and the
+        /// The update downloads the zip, tells websocket clients of the download and the
         /// unzip, leaves the installer and response file in the temp folder and hands the launch
         /// package to the tray link.
         /// </summary>

@@ -12,7 +12,7 @@ namespace Tests
         public WebTests(ServiceFixture service) { _service = service; }
 
         /// <summary>
-        /// Job 2: the views, static files, the embedded error page, the header check and CORS.
+        /// The views, static files, the embedded error page, the header check and CORS.
         /// </summary>
         [Fact]
         public void PagesFilesErrorsAndHeaderCheck()
@@ -40,7 +40,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Job 3: the topology holds the cradle with its reader; details of one reader; an unknown
+        /// The topology holds the cradle with its reader; details of one reader; an unknown
         /// serial gives 400 with an empty list.
         /// </summary>
         [Fact]
